@@ -1,0 +1,9 @@
+/*
+ * Declares an empty marker attribute in Microsoft.CodeAnalysis.
+ */
+using System;
+
+namespace Microsoft.CodeAnalysis
+{
+    internal sealed class EmbeddedAttribute : Attribute { }
+}
