@@ -101,6 +101,18 @@ internal static partial class CruncherPeek
         }
     }
 
+    private static void EnterActions(Interactable __instance, out bool __state)
+    {
+        // Only a computer's actions are counted; any other interactable leaves scope alone.
+        string pn = (__instance?.preset?.name ?? "").ToLowerInvariant();
+        if (pn.Contains("computer") || pn.Contains("cruncher"))
+        {
+            Enter(out __state);
+            return;
+        }
+        __state = false;
+    }
+
     private static Exception Leave(Exception __exception, bool __state)
     {
         // Only a call that raised the count lowers it. For example, UseComputer running

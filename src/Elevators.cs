@@ -29,7 +29,7 @@ namespace SoDPatch
         /// Plugin id looked up in the chainloader; when that plugin is loaded, Apply patches
         /// nothing.
         /// </summary>
-        private const string OtherMod = "exampleauthor.fasterelevators";
+        private const string OtherMod = "truedartt.fasterelevators";
         /// <summary>
         /// Upper bound on the speed the ride-time cap may ask for, however far the car still has to
         /// go.

@@ -41,7 +41,7 @@ static class ModSettingsHooks
     /// returning false skips the original. An exception returns true, so the game still handles the
     /// click.
     /// </summary>
-    static bool Click(ButtonController __instance, PointerEventData eventData)
+    internal static bool Click(ButtonController __instance, PointerEventData eventData)
     {
         try { return ModSettingsMenu.Click(__instance, eventData); } catch { return true; }
     }
@@ -50,13 +50,13 @@ static class ModSettingsHooks
     /// On the mod page this closes it through Back and returns false, which skips the game's own
     /// previous-page step. Anywhere else, or on error, the game carries on.
     /// </summary>
-    static bool Previous()
+    internal static bool Previous()
     {
         try { if (ModSettingsMenu.OnOurPage()) { ModSettingsMenu.Back(); return false; } } catch { }
         return true;
     }
 
-    static bool Input()
+    internal static bool Input()
     {
         try
         {

@@ -23,6 +23,7 @@ namespace SoDPatch
             if (Time.unscaledTime < next) return;
             next = Time.unscaledTime + 2f;
             Run("DOORNUM", ApartmentNumbers.Tick);
+            Run("LOADWATCH", LoadWatch.Tick);
             SessionData s = SessionData.Instance;
             // Door numbers run even before a game starts; every other task needs a started session
             // and a player.

@@ -34,9 +34,9 @@ namespace SoDPatch
         public override void Load()
         {
             L = Log;
+            CarryOverOldConfig();
             DetailedLog = Config.Bind("Debug", "DetailedLog", false,
                 "On = writes detailed lines about what each feature does to the BepInEx log. Only needed when reporting a problem.");
-            CarryOverOldConfig();
             ConfigWatch.Start(this);
             var h = new Harmony(GUID);
             h.PatchAll(typeof(SellRowNames));
@@ -44,6 +44,7 @@ namespace SoDPatch
             h.PatchAll(typeof(GameStarts));
             h.PatchAll(typeof(PlaceNames));
             h.PatchAll(typeof(FavouritesGuard));
+            h.PatchAll(typeof(CityNameField));
             FloorUpdates.Apply(h, this);
             Elevators.Apply(h, this);
             SecurityCams.Apply(h, this);
@@ -83,6 +84,10 @@ namespace SoDPatch
             Safe("CruncherPeek", () => CruncherPeek.Apply(h, this));
             Safe("Tiredness", () => Tiredness.Apply(h, this));
             Safe("ModSettings", () => ModSettingsMenu.Apply(h, this));
+            Safe("QuickMenu", () => QuickMenuHook.Apply(h));
+            Safe("CitiesV2Reload", () => CitiesV2Reload.Apply(h));
+            Safe("ShopPasswords", () => ShopPasswords.Apply(h, this));
+            if (DevLog) LoadWatch.CheckConfigs();
 
             L.LogInfo($"Alnotra's Assortment {VER} loaded");
         }

@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using HarmonyLib;
 
 namespace SoDPatch
 {
@@ -26,6 +27,33 @@ namespace SoDPatch
             {
                 return SessionData.Instance != null && Player.Instance != null;
             }
+        }
+
+        /// <summary>Hooks the game's Functions menu: the entries are added where it fills its
+        /// choices, and a pick of one of ours runs its action instead of the game's handling.</summary>
+        internal static void Apply(Harmony h)
+        {
+            h.Patch(AccessTools.Method(typeof(QuickMenuController), nameof(QuickMenuController.UpdateChoices)),
+                postfix: new HarmonyMethod(typeof(QuickMenuHook), nameof(Fill)));
+            h.Patch(AccessTools.Method(typeof(QuickMenuController), nameof(QuickMenuController.OnChoice)),
+                prefix: new HarmonyMethod(typeof(QuickMenuHook), nameof(Pick)));
+            Plugin.Info("[QUICKMENU] entries added to the Functions menu");
+        }
+
+        static void Fill(QuickMenuController __instance)
+        {
+            foreach (var e in Entries())
+            {
+                string label = e.label();
+                if (label != null) __instance.choices.Add(new QuickMenuController.Choice { id = e.id, label = label });
+            }
+        }
+
+        static bool Pick(string id)
+        {
+            foreach (var e in Entries())
+                if (e.id == id) { e.action(); return false; }
+            return true;
         }
 
         /// <summary>The choices to add to the Functions menu, as

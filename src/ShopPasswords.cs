@@ -36,4 +36,18 @@ internal static class ShopPasswords
     }
 
     private static int logs;
+
+    private static void After(DialogPreset preset, Human saysTo)
+    {
+        try
+        {
+            // Only the first 40 dialogs are logged.
+            if (logs >= 40) return;
+            NewAddress place = saysTo?.currentGameLocation?.thisAsAddress;
+            if (place == null) return;
+            logs++;
+            Plugin.Info($"[SHOPTALK] '{preset?.name}' at {place.name}, needs a password: {place.addressPreset?.needsPassword ?? false}");
+        }
+        catch (System.Exception e) { if (logs++ < 40) Plugin.L.LogWarning("[SHOPTALK] " + e.GetType().Name + " " + e.Message); }
+    }
 }

@@ -1,6 +1,6 @@
 /*
  * Adds a citizen's passcode to the player's acquired passcodes when the game merges evidence keys
- * and one of them is NAME. Apply installs a postfix on Evidence.MergeDataKeys. After checks that a
+ * and one of them is name. Apply installs a postfix on Evidence.MergeDataKeys. After checks that a
  * game is running, finds the citizen behind the evidence, reports the passcode to
  * TypedCodes.Shown, and adds it only if no acquired passcode is the same object or has the same
  * type and id.
@@ -16,7 +16,7 @@ namespace SoDPatch;
 // A passcode that a citizen tells you in conversation is added to your list of passcodes, the
 // same as one that is found written down on a note.
 //
-// What is patched: Evidence.MergeDataKeys. When one of the two keys merged is NAME and the evidence
+// What is patched: Evidence.MergeDataKeys. When one of the two keys merged is name and the evidence
 // is a citizen with a passcode, that passcode is added unless it is already known.
 internal static class SpokenCodes
 {
@@ -47,7 +47,7 @@ internal static class SpokenCodes
         try
         {
             // Only when one of the merged keys is the name.
-            if (keyOne != Evidence.DataKey.NAME && keyTwo != Evidence.DataKey.NAME) return;
+            if (keyOne != Evidence.DataKey.name && keyTwo != Evidence.DataKey.name) return;
 
             var sd = SessionData.Instance;
             // Nothing happens before a game has started or while there is no player.

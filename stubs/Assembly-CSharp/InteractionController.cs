@@ -1,0 +1,8 @@
+// Stand-in for the game's InteractionController: only the members the plug-in uses.
+using UnityEngine;
+public class InteractionController : MonoBehaviour
+{
+    public static InteractionController Instance;
+    public InteractableController currentLookingAtInteractable;
+    public void StartDecorEdit() { }
+}
