@@ -131,9 +131,11 @@ namespace SoDPatch {
         }
         /// <summary>
         /// Scratch corner buffers, shared by every call so that no array is allocated per frame.
+        /// Native arrays, as GetWorldCorners fills the array it is given: a managed Vector3[]
+        /// would be copied on the way in and stay all zero.
         /// </summary>
-        static readonly Vector3[] hc = new Vector3[4];
-        static readonly Vector3[] wc = new Vector3[4];
+        static readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> hc = new(4);
+        static readonly Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Vector3> wc = new(4);
 
         /// <summary>
         /// Shared log cap for the whole class: info lines stop after 40 and warnings after 12, and

@@ -235,7 +235,14 @@ namespace SoDPatch
                 // keep being tested against later items.
                 if (TryMove(mover, items, room,
                     "was inside " + Name(other.it) + " (" + (depth * 100f).ToString("0.0") + " cm" + (pid ? ", same slot" : "") + ")"))
-                { moved.Add(mover.it.id); n++; }
+                {
+                    moved.Add(mover.it.id); n++;
+                    // The moved item's bounds follow it, so later spots are cleared against where it now stands.
+                    int k = items.FindIndex(y => y.it.id == mover.it.id);
+                    Item m = items[k];
+                    BoundsOf(m.t, out m.b);
+                    items[k] = m;
+                }
             }
             // and anything sunk into the furniture under it is lifted out.
             foreach (Item x in items)

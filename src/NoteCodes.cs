@@ -328,6 +328,8 @@ namespace SoDPatch
         static void ListBefore()
         {
             turned = false;
+            // Switched off while playing, the next rebuild shows the game's own order again.
+            if (!newestFirst.Value) return;
             // Lists of 0 or 1 entries are left alone and turned stays false.
             try { Il2CppSystem.Collections.Generic.List<GameplayController.Passcode> l = GameplayController.Instance?.acquiredPasscodes; if (l != null && l.Count > 1) { l.Reverse(); turned = true; } }
             catch (Exception e) { if (logs++ < 40) Plugin.L.LogWarning("[NOTECODES] order " + e.GetType().Name + " " + e.Message); }
@@ -340,8 +342,8 @@ namespace SoDPatch
                 if (turned && l != null) l.Reverse();
                 turned = false;
                 Il2CppSystem.Collections.Generic.List<PasscodesEntryController> spawned = __instance?.spawnedEntries;
-                // Fewer than two rows need no reordering.
-                if (l == null || spawned == null || spawned.Count < 2) return __exception;
+                // Fewer than two rows need no reordering, nor does the game's own order.
+                if (l == null || spawned == null || spawned.Count < 2 || !newestFirst.Value) return __exception;
                 var list = new List<(int, int, Transform)>();   // (list index, sibling slot, row)
                 for (int i = 0; i < spawned.Count; i++)
                 {

@@ -21,7 +21,7 @@ public static class Harness
     // Besides the detailed log, the settings that are read only while the plug-in loads are
     // switched on here, so that their parts are there to test.
     public static readonly string OldCfg = "[Debug]\nDetailedLog = true\n\n[Murders]\nStallWarningHours = 48\n\n"
-        + "[Shops]\nLogShopTalk = true\n\n[Windows]\nBoardStillUnderWindows = true\n";
+        + "[Shops]\nLogShopTalk = true\n\n[Windows]\nBoardStillUnderWindows = true\n\n[Places]\nDuplicateLandmarksWork = true\n";
     static readonly List<string> lines = new();
     public static readonly Plugin Plugin;
 

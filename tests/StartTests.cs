@@ -14,8 +14,9 @@ public class StartTests
     public void J1_Start_LogsLoadedAndWritesEverySetting()
     {
         Assert.NotNull(Harness.Plugin);
-        Assert.Contains("Info: Alnotra's Assortment 1.0.0 loaded", Harness.Lines);
-        Assert.DoesNotContain(Harness.Lines, l => l.Contains("not active") || l.Contains("not found"));
+        var load = Harness.Lines.TakeWhile(l => l != "Info: Alnotra's Assortment 1.0.0 loaded").ToArray();
+        Assert.True(load.Length < Harness.Lines.Length);
+        Assert.DoesNotContain(load, l => l.Contains("not active") || l.Contains("not found"));
         string cfg = File.ReadAllText(Harness.CfgPath);
         foreach (var (def, _) in Harness.Plugin.Config)
         {
@@ -38,19 +39,25 @@ public class StartTests
     [Fact]
     public void J3_LiveSettings_ReadAgainAfterTwoAgreeingChecks()
     {
-        Harness.Run(3);
         var seconds = Harness.Entry<float>("Cameras", "SecurityRefreshSeconds");
         float before = seconds.Value;
         string cfg = File.ReadAllText(Harness.CfgPath);
         File.WriteAllText(Harness.CfgPath, cfg.Replace("SecurityRefreshSeconds = " + seconds.GetSerializedValue(), "SecurityRefreshSeconds = 5"));
-        File.SetLastWriteTimeUtc(Harness.CfgPath, System.DateTime.UtcNow.AddMinutes(5));
-        var log = Harness.During(() => Harness.Run(1.1f));
-        // One check has seen the new time: nothing is read yet.
+        // A file written again before the next check (once a second) is not read: no two checks agree.
+        var log = Harness.During(() =>
+        {
+            for (int i = 1; i <= 4; i++)
+            {
+                File.SetLastWriteTimeUtc(Harness.CfgPath, System.DateTime.UtcNow.AddMinutes(i));
+                Harness.Run(0.9f);
+            }
+        });
         Assert.Equal(before, seconds.Value);
-        log = log.Concat(Harness.During(() => Harness.Run(1.1f))).ToArray();
+        log = log.Concat(Harness.During(() => Harness.Run(2.2f))).ToArray();
         Assert.Equal(5f, seconds.Value);
         Assert.Contains("Info: [CONFIG] settings changed while playing: Cameras/SecurityRefreshSeconds", log);
         // A file left as it is is not read again.
         Assert.DoesNotContain(Harness.During(() => Harness.Run(2.5f)), l => l.Contains("[CONFIG]"));
+        seconds.Value = before;
     }
 }

@@ -8,5 +8,17 @@ public class BuyInterfaceController : MonoBehaviour
     public RectTransform pageRect;
     public List<ShopSelectButtonController> spawned = new();
     public void Setup(Company newCompany) { company = newCompany; }
-    public void UpdateElements() { }
+    // Lays the rows out afresh, top to bottom in list order, and sizes the page to hold them.
+    public void UpdateElements()
+    {
+        float y = 0f;
+        foreach (var r in spawned)
+        {
+            var rt = r != null ? r.GetComponent<RectTransform>() : null;
+            if (rt == null) continue;
+            rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, y);
+            y -= rt.sizeDelta.y;
+        }
+        if (pageRect != null) pageRect.sizeDelta = new Vector2(pageRect.sizeDelta.x, -y);
+    }
 }

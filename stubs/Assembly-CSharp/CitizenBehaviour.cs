@@ -2,5 +2,7 @@
 using UnityEngine;
 public class CitizenBehaviour : MonoBehaviour
 {
-    public void GameWorldCheck() { }
+    // The player's part of the check: the surroundings' alertness change, then the drain of being awake.
+    public float surroundingsAlertness, awakeAlertness;
+    public void GameWorldCheck() { Player.Instance?.AddAlertness(surroundingsAlertness); Player.Instance?.AddAlertness(awakeAlertness); }
 }

@@ -8,5 +8,6 @@ public class ComputerLogin : MonoBehaviour
     public ComputerOSMultiSelect loginSelection;
     public void SubmitCode() { }
     public void OnNewUserSelected() { }
-    public void OnInputCode(List<int> code, float delay) { }
+    public List<int> inputCode;
+    public void OnInputCode(List<int> code, float delay) { inputCode = code; inputCodeActive = true; }
 }

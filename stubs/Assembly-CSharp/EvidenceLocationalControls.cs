@@ -4,7 +4,8 @@ public class EvidenceLocationalControls : MonoBehaviour
 {
     public InfoWindow parentWindow;
     public void OnPlotRoute() { }
-    public void OnFastTravel() { }
+    // Auto travel follows the route plotted, if there is one.
+    public void OnFastTravel() { var r = MapController.Instance?.playerRoute; if (r != null) Player.Instance?.ExecuteAutoTravel(r.end, false); }
     public void OnLocateOnMap() { }
     public void OnNewRoutePlotted() { }
 }

@@ -10,7 +10,14 @@ public class FurnishingsController : MonoBehaviour
     public bool isSetup;
     private void OnEnable() { }
     private void OnDisable() { }
-    public void UpdateListDisplay() { }
+    public System.Collections.Generic.List<FurniturePreset> listed = new();
+    // Lists the furniture that can be bought.
+    public void UpdateListDisplay()
+    {
+        listed.Clear();
+        var all = Toolbox.Instance?.allFurniture;
+        for (int i = 0; all != null && i < all.Count; i++) if (all[i] != null && all[i].purchasable) listed.Add(all[i]);
+    }
     public void SetSelected() { }
     public void SetTabState(int newState) { tabState = (TabState)newState; }
 }

@@ -3,5 +3,6 @@ using UnityEngine;
 public class GenerationController : MonoBehaviour
 {
     public static GenerationController Instance;
-    public void UpdateGeometryFloor(NewFloor editFloor, string debug) { }
+    public System.Collections.Generic.List<NewFloor> updatedFloors = new();
+    public void UpdateGeometryFloor(NewFloor editFloor, string debug) { updatedFloors.Add(editFloor); }
 }

@@ -7,9 +7,12 @@ public class InfoWindow : MonoBehaviour
     public Interactable passedInteractable;
     public RectTransform rect;
     public TextMeshProUGUI titleText;
+    public GameObject pinButton;
     public void Setup(WindowStylePreset newPreset, Evidence newEv, Interactable newInteractable)
     {
         passedEvidence = newEv;
         passedInteractable = newInteractable;
+        // The pin button is shown for pinnable window styles.
+        if (pinButton != null) pinButton.SetActive(newPreset != null && newPreset.pinnable);
     }
 }

@@ -4,5 +4,5 @@ public class InteractionController : MonoBehaviour
 {
     public static InteractionController Instance;
     public InteractableController currentLookingAtInteractable;
-    public void StartDecorEdit() { }
+    public void StartDecorEdit() { if (SessionData.Instance != null) SessionData.Instance.isDecorEdit = true; }
 }

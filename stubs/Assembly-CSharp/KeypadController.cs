@@ -9,5 +9,6 @@ public class KeypadController : MonoBehaviour
     public InfoWindow parentWindow;
     private void OnEnable() { }
     public void SubmitCode() { }
-    public void OnInputCode(List<int> code) { }
+    public List<int> inputCode;
+    public void OnInputCode(List<int> code) { inputCode = code; inputCodeActive = true; }
 }

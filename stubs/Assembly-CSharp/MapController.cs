@@ -6,8 +6,12 @@ public class MapController : MonoBehaviour
     public static MapController Instance;
     public MapRoute playerRoute;
     public List<MapButtonController> buttons = new();
-    public void PlotPlayerRoute(NewNode newDestination, bool updateUI, NewGameLocation newDestinationLocation) { }
-    public void CentreOnNodeCoordinate(Vector3 nodeCoord, bool instant, bool showPointer) { }
+    // A route is found to a node that the path finder has on its map, else there is none.
+    public void PlotPlayerRoute(NewNode newDestination, bool updateUI, NewGameLocation newDestinationLocation)
+        => playerRoute = newDestination != null && PathFinder.Instance != null && PathFinder.Instance.nodeMap.ContainsValue(newDestination)
+            ? new MapRoute { end = newDestination, destination = newDestinationLocation } : null;
+    public Vector3 centredOn;
+    public void CentreOnNodeCoordinate(Vector3 nodeCoord, bool instant, bool showPointer) { centredOn = nodeCoord; }
     public class MapRoute : Il2CppSystem.Object
     {
         public NewNode end;

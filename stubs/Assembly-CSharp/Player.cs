@@ -6,9 +6,10 @@ public class Player : Human
     public NewNode currentNode;
     public NewRoom currentRoom;
     public Interactable computerInteractable;
-    public void AddAlertness(float amount) { }
+    public float alertness;
+    public void AddAlertness(float amount) { alertness += amount; }
     public void EndAutoTravel() { autoTravelActive = false; }
-    public void Teleport(NewNode node, Interactable.UsagePoint point, bool clean, bool crouch, bool turn) { }
-    public void ExecuteAutoTravel(NewNode target, bool showMap) { }
+    public void Teleport(NewNode node, Interactable.UsagePoint point, bool clean, bool crouch, bool turn) { currentNode = node; transform.position = node.position; }
+    public void ExecuteAutoTravel(NewNode target, bool showMap) { autoTravelActive = true; }
     public void EnableCharacterController(bool on) { }
 }

@@ -12,7 +12,8 @@ public class SessionData : MonoBehaviour
     public float decimalClock;
     public int dayInt;
     public float pauseUnpauseDelay;
-    public void PauseGame(bool showText, bool delayOverride, bool desktop) { play = false; }
+    // Refused while the delay after the last unpause runs, unless overridden.
+    public void PauseGame(bool showText, bool delayOverride, bool desktop) { if (pauseUnpauseDelay > 0f && !delayOverride) return; play = false; }
     public string DecimalToClockString(float clock, bool useSeconds = false) => $"{(int)clock}:{(int)(clock % 1f * 60f):00}";
     public string GameTimeToClock24String(float time) => DecimalToClockString(time % 24f, false);
     public string ShortDateString(float time) => $"day {(int)(time / 24f) + 1}";

@@ -5,5 +5,8 @@ public class ZoomContent : MonoBehaviour
 {
     public ScrollRect scroll;
     public ViewportMouseOver viewportMouseOver;
-    public void LateUpdate() { }
+    public float zoom = 1f;
+    public float zoomStep; // the wheel's zoom this frame, as a test sets it
+    // Zooms only while the mouse is over the view.
+    public void LateUpdate() { if (viewportMouseOver != null && viewportMouseOver.isOver) zoom += zoomStep; }
 }
