@@ -682,6 +682,22 @@ public class PlacesTravelTests
     }
 
     [Fact]
+    public void J32_CruncherPeek_OnlyAComputersActionsSeeAFreePoint()
+    {
+        NewGame();
+        var ann = Make<Citizen>();
+        var pc = Cruncher(ann);
+        pc.UpdateCurrentActions();
+        Assert.False(pc.inUse);
+        var chair = Cruncher(ann);
+        chair.preset = Named<InteractablePreset>("Chair");
+        chair.UpdateCurrentActions();
+        Assert.True(chair.inUse);
+        // The count is back down after each call.
+        Assert.True(pc.IsUsagePointOccupiedByCitizen(0, out _));
+    }
+
+    [Fact]
     public void J32_CruncherPeek_PlayerAtThePointOrSwitchedOffStaysTaken()
     {
         var p = NewGame();

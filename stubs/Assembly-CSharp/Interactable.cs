@@ -22,7 +22,8 @@ public class Interactable : Il2CppSystem.Object
     public string GetName() => name;
     public GameplayController.Passcode GetPasswordSource() => passcode;
     public void OnInteraction(InteractablePreset.InteractionAction action, Actor who, bool allowDelays, float additionalDelay) { }
-    public void UpdateCurrentActions() { }
+    public bool inUse;
+    public void UpdateCurrentActions() => inUse = IsUsagePointOccupiedByCitizen(0, out _);
     public bool IsUsagePointOccupiedByCitizen(int slot, out Human who)
     {
         who = null;
