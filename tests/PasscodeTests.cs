@@ -76,15 +76,22 @@ public class PasscodeTests
 
     static string FileIn(string folder, string city) => Path.Combine(Harness.Root, folder, city + ".txt");
 
-    [Fact]
-    public void J6_KnownPasswords_ChangedCodeFollowedAndKeypadFilled()
+    // A bar whose code changed to 5678 (id 3) and an office whose code is still 999 (id 4).
+    static (NewAddress, NewRoom) BarAndOffice()
     {
-        Harness.NewGame();
         var bar = Home("Bar", C(PT.Address, 3, "5678"));
         var office = Harness.Make<NewRoom>("Office");
         office.passcode = C(PT.Room, 4, "999");
         CityData.Instance.addressDictionary[3] = bar;
         CityData.Instance.roomDictionary[4] = office;
+        return (bar, office);
+    }
+
+    [Fact]
+    public void J6_KnownPasswords_ChangedCodeFollowedAndKeypadFilled()
+    {
+        Harness.NewGame();
+        var (bar, office) = BarAndOffice();
         Known.Add(C(PT.Address, 3, "1234"));
         Known.Add(C(PT.Room, 4, "999"));
         var log = Log(() => Harness.Run(2.1f));
@@ -105,11 +112,7 @@ public class PasscodeTests
     public void J6_KnownPasswords_FollowOffDuplicatesGoneShrinkAndPhones()
     {
         Harness.NewGame();
-        var bar = Home("Bar", C(PT.Address, 3, "5678"));
-        var office = Harness.Make<NewRoom>("Office");
-        office.passcode = C(PT.Room, 4, "999");
-        CityData.Instance.addressDictionary[3] = bar;
-        CityData.Instance.roomDictionary[4] = office;
+        var (bar, office) = BarAndOffice();
         var stale = C(PT.Address, 3, "1234");
         var gone = C(PT.Citizen, 99, "1");
         Known.Add(stale);
