@@ -153,7 +153,6 @@ public class JoinedPartsTests
     {
         var d = new Il2CppSystem.Collections.Generic.Dictionary<string, Il2CppSystem.Object>();
         d.Add("Bar", new Il2CppSystem.Object());
-        d.Add("Office", new Il2CppSystem.Object());
         tb.resourcesCache.Add(Il2CppSystem.Type.From(t), d);
         return d;
     }
@@ -163,20 +162,22 @@ public class JoinedPartsTests
     {
         Assert.Contains("Info: [CITIESV2] guard for a second city load in one session is on", Harness.Lines);
         var tb = Toolbox.Instance = Harness.Make<Toolbox>();
-        var rooms = Bucket(tb, typeof(RoomClassPreset));
         var filters = Bucket(tb, typeof(RoomTypeFilter));
         var other = Bucket(tb, typeof(FurniturePreset));
-        var office = new RoomClassPreset { presetName = "Office" };
-        tb.furnitureRoomTypeRef.Add(new RoomClassPreset { presetName = "Bar" }, new());
-        tb.furnitureRoomTypeRef.Add(office, new());
-        var log = Harness.During(() => { BuildingLoader.Postfix(); BuildingLoader.Postfix(); RoomLoader.LoadRoom("Bar"); });
+        static void SetUp(params string[] rooms) { BuildingLoader.Postfix(); foreach (var r in rooms) RoomLoader.LoadRoom(r); }
+        var log = Harness.During(() => SetUp("Bar", "Office"));
         int first = int.Parse(log[0].Split(' ')[4]);
-        Assert.Equal($"Info: [CITIESV2] set-up run {first} finished", log[0]);
-        Assert.Equal($"Info: [CITIESV2] set-up run {first + 1} finished", log[1]);
-        Assert.Equal($"Info: [CITIESV2] run {first + 1}: room 'Bar', removed 2 leftover entries and 1 furniture lists", log[2]);
-        Assert.False(rooms.ContainsKey("Bar") || filters.ContainsKey("Bar"));
-        Assert.True(rooms.ContainsKey("Office") && other.ContainsKey("Bar"));
-        Assert.Equal(new[] { office }, tb.furnitureRoomTypeRef.Keys.ToArray());
+        Assert.Equal($"Info: [CITIESV2] run {first}: room 'Bar', removed 1 leftover entries and 0 furniture lists", log[1]);
+        var rooms = tb.resourcesCache[Il2CppSystem.Type.From(typeof(RoomClassPreset))];
+        var (bar, office) = (rooms["Bar"], (RoomClassPreset)rooms["Office"]);
+        log = Harness.During(() => SetUp("Bar"));
+        Assert.Equal($"Info: [CITIESV2] set-up run {first + 1} finished", log[0]);
+        Assert.Equal($"Info: [CITIESV2] run {first + 1}: room 'Bar', removed 1 leftover entries and 1 furniture lists", log[1]);
+        Assert.NotSame(bar, rooms["Bar"]);
+        Assert.Same(office, rooms["Office"]);
+        Assert.False(filters.ContainsKey("Bar"));
+        Assert.True(other.ContainsKey("Bar"));
+        Assert.True(tb.furnitureRoomTypeRef.Keys.ToHashSet().SetEquals(new[] { office, (RoomClassPreset)rooms["Bar"] }));
     }
 
     static void Throw() => throw new InvalidOperationException("bad tile");

@@ -276,6 +276,7 @@ public class ModSettingsTests : IDisposable
         p.titleText = Harness.Make<TextMeshProUGUI>();
         Click(rows[2]);
         Assert.True(p.active);
+        Assert.Equal("50", p.inputField.text);
         Assert.Equal("Volume", p.titleText.text);
         Ok(p, "150");
         Assert.Equal("That value is outside what this setting allows. Kept 50.", Hint(mm));

@@ -24,6 +24,7 @@ public class PasscodeTests
         return p;
     }
 
+    static Il2CppSystem.Collections.Generic.List<int> Typed(string digits) => C(PT.Note, 0, digits).digits;
     static string D(Il2CppSystem.Collections.Generic.List<int> l) => l == null ? null : string.Concat(l);
     static Il2CppSystem.Collections.Generic.List<Code> Known => GameplayController.Instance.acquiredPasscodes;
     static string[] Log(Action a) => Harness.During(a);
@@ -203,7 +204,9 @@ public class PasscodeTests
             Assert.Null(pad.inputCode);
             Assert.Contains("Info: [TYPED] 2 known codes not typed yet, so not filled in here", log);
             Assert.Equal(new[] { door.passcode, safe.passcode }, Known.ToArray());
-            pad.correct = true;
+            pad.inputCode = Typed("1112");
+            Assert.DoesNotContain(Log(pad.SubmitCode), l => l.Contains("counts as typed"));
+            pad.inputCode = Typed("1111");
             log = Log(pad.SubmitCode);
             Assert.Contains("Info: [TYPED] a code typed on Door keypad counts as typed: it now fills in on doors, safes and computers", log);
             Assert.Equal(new[] { "1111" }, File.ReadAllLines(FileIn("alnotra-patch-typed", "Typeton_42")));
@@ -215,7 +218,10 @@ public class PasscodeTests
             var login = Login(ann);
             login.OnNewUserSelected();
             Assert.Null(login.inputCode);
-            login.correct = true;
+            login.inputCode = Typed("2467");
+            login.SubmitCode();
+            Assert.Null(Picked(Login(ann)).inputCode);
+            login.inputCode = Typed("2468");
             login.SubmitCode();
             Assert.Equal("2468", D(Picked(Login(ann)).inputCode));
         }
@@ -306,6 +312,19 @@ public class PasscodeTests
         log = Log(() => Harness.Run(0.1f));
         Assert.Contains(note.passcode, Known.ToArray());
         Assert.Contains("Info: [NOTECODES] looked at Note (id 13): learned a Room code, id 31", log);
+        // The text a note holds itself is read at once, when opened and when looked at.
+        Strings.stringTable["evidence.body"] = new();
+        Interactable Memo(Human by, int id)
+        {
+            var m = Thing("Letter", null, id);
+            (m.belongsTo, m.nEvKey) = (by, "memo" + id);
+            Strings.stringTable["evidence.body"][m.nEvKey] = new Strings.DisplayString { displayStr = by.firstName + ": " + D(by.passcode.digits) };
+            return m;
+        }
+        log = Log(() => Harness.Make<InfoWindow>().Setup(null, null, Memo(Person("Cy", "Wu", C(PT.Citizen, 10, "2580")), 16)));
+        Assert.Contains("Info: [NOTECODES] Letter: learned the code of Cy Wu from the note's text (opened)", log);
+        LookAt(Memo(Person("Dee", "Ray", C(PT.Citizen, 11, "3690")), 17));
+        Assert.Contains("Info: [NOTECODES] Letter: learned the code of Dee Ray from the note's text (looked at)", Log(() => Harness.Run(0.1f)));
         var hover = Harness.Entry<bool>("Passcodes", "LearnOnHover");
         hover.Value = false;
         var other = Thing("Note", C(PT.Room, 32, "66"), 14);
@@ -343,7 +362,7 @@ public class PasscodeTests
     {
         Harness.NewGame();
         var pad = Pad(Thing("Door keypad", C(PT.Address, 5, "1984"), 31));
-        pad.correct = true;
+        pad.inputCode = Typed("1984");
         var log = Log(pad.SubmitCode);
         Assert.Equal(new[] { pad.parentWindow.passedInteractable.passcode }, Known.ToArray());
         Assert.Contains("Info: [KEYCODES] Door keypad (id 31) opened: added its Address code, id 5, the game had missed it", log);
@@ -355,19 +374,17 @@ public class PasscodeTests
         Harness.NewGame();
         var door = Thing("Door keypad", C(PT.Address, 5, "1984"), 31);
         var pad = Pad(door);
+        pad.inputCode = Typed("1985");
         pad.SubmitCode();
         var phone = Pad(door, phone: true);
-        phone.correct = true;
+        phone.inputCode = Typed("1984");
         phone.SubmitCode();
         Assert.Equal(0, Known.Count);
         var old = C(PT.Address, 5, "0000");
         Known.Add(old);
-        pad.correct = true;
+        pad.inputCode = Typed("1984");
         pad.SubmitCode();
         Assert.Equal(new[] { old }, Known.ToArray());
-        var gate = Pad(Thing("Gate", null, 32));
-        gate.correct = true;
-        Assert.Contains("Info: [KEYCODES] Gate (id 32) opened, but it has no code record to list", Log(gate.SubmitCode));
     }
 
     /// <summary>A passcodes list with its search box, and three codes, the last one just learned.</summary>
@@ -512,6 +529,8 @@ public class PasscodeTests
         Assert.Same(ann.passcode.digits, login.inputCode);
         Assert.Contains("Info: [LOGIN] user picked Ann Lee (Citizen 7, 4 digits), known passwords 1: exact False, same owner True, same digits False", log);
         Assert.Contains("Info: [LOGIN] typed in a known password the game missed", log);
+        login.SubmitCode();
+        Assert.True(login.correct);
     }
 
     [Fact]

@@ -330,6 +330,12 @@ public class PlacesTravelTests
         yard.nodes.Add(Node(yard, 5f, reachable: false));
         Assert.Contains("Info: [CARDBUTTONS] no route to Yard: 1 points tried, none reachable", During(Card(yard).OnPlotRoute));
         Assert.Null(MapController.Instance.playerRoute);
+        // The address's own destination comes before its door.
+        var hall = Place("Hall");
+        hall.entrances.Add(new NewNode.NodeAccess { toNode = Node(hall, 6f) });
+        hall.anchorNode = Node(hall, 7f);
+        Assert.Contains("Info: [CARDBUTTONS] route to Hall plotted through point 1 of 2", During(Card(hall).OnPlotRoute));
+        Assert.Same(hall.anchorNode, MapController.Instance.playerRoute.end);
     }
 
     [Fact]

@@ -452,10 +452,10 @@ public class ScreensTests
         Harness.NewGame();
         var w = DocumentWindow();
         var receipt = new WindowStylePreset { name = "Receipt" };
-        var log = Harness.During(() => w.Setup(receipt, new Evidence(), null));
+        var log = Harness.During(() => w.Setup(receipt, new Evidence { interactable = new Interactable { name = "Diner receipt" } }, null));
         Assert.True(w.pinButton.activeSelf);
         Assert.False(receipt.pinnable);
-        Assert.Contains("Info: [PINDOC] 'Receipt' window for Evidence '' given a pin button", log);
+        Assert.Contains("Info: [PINDOC] 'Receipt' window for Evidence 'Diner receipt' given a pin button", log);
     }
 
     [Fact]

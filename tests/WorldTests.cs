@@ -308,6 +308,10 @@ public class WorldTests
         // Tried again at once: shown once.
         Try(it, "Open");
         Assert.Single(Toasts());
+        // Saturday at 10:00: within the hours, but a closed day.
+        SessionData.Instance.gameTime = 5 * 24 + 10;
+        Try(Door(9, 17.5f), "Open");
+        Assert.Equal(new[] { line, line }, Toasts());
     }
 
     [Fact]
@@ -337,7 +341,8 @@ public class WorldTests
         go.hotelGuests.Add(new GameplayController.HotelGuest { humanID = 7, addID = 3, bill = 120, nextPayment = hotelDue });
         go.hotelGuests.Add(new GameplayController.HotelGuest { humanID = 8, addID = 4, bill = 90, nextPayment = hotelDue });
         CityData.Instance.companyDirectory.Add(new Company { companyID = 4, name = "Bank" });
-        go.debt.Add(new GameplayController.LoanDebt { companyID = 4, debt = loanLeft, nextPaymentDueBy = loanDue });
+        go.debt.Add(new GameplayController.LoanDebt { companyID = 4, debt = loanLeft, payments = 50, nextPaymentDueBy = loanDue });
+        CityData.Instance.addressDictionary[3] = Harness.Make<NewAddress>("Grand Hotel");
         return go;
     }
 
@@ -347,8 +352,8 @@ public class WorldTests
         // Day 50 at 9:00: the hotel is due within the hour, the loan within two.
         Owed(1209, 9, 1209.5f, 1210.5f);
         Harness.Run(2.1f);
-        const string hotel = "Hotel room at your hotel: 120 owed, next payment 9:30 on Tuesday day 51.";
-        const string loan = "Loan from Bank: 0 due by 10:30 on Tuesday day 51, 500 left in total.";
+        const string hotel = "Hotel room at Grand Hotel: 120 owed, next payment 9:30 on Tuesday day 51.";
+        const string loan = "Loan from Bank: 50 due by 10:30 on Tuesday day 51, 500 left in total.";
         Assert.Equal(new[] { hotel, "Within the hour: " + hotel, loan, "Soon: " + loan },
             Toasts().Where(t => t.Contains("Hotel") || t.Contains("Loan")));
         // Later the same morning: nothing again.
@@ -364,7 +369,7 @@ public class WorldTests
         var go = Owed(1447, 7, 1446, 1448.5f);
         go.debt.Add(new GameplayController.LoanDebt { companyID = 4, debt = 0, nextPaymentDueBy = 1448 });
         Harness.Run(2.1f);
-        Assert.Equal(new[] { "Soon: Loan from Bank: 0 due by 8:30 on Friday day 61, 500 left in total." },
+        Assert.Equal(new[] { "Soon: Loan from Bank: 50 due by 8:30 on Friday day 61, 500 left in total." },
             Toasts().Where(t => t.Contains("Hotel") || t.Contains("Loan")));
         var hotel = Harness.Entry<bool>("Reminders", "HotelBills");
         var loans = Harness.Entry<bool>("Reminders", "LoanPayments");

@@ -13,6 +13,8 @@ public class Company : Il2CppSystem.Object
     public bool IsOpenAtThisTime(float time)
     {
         float h = (time % 24f + 24f) % 24f;
+        // The week day as SessionData counts it from the game time.
+        if (daysClosed.Contains((SessionData.WeekDay)((int)(time / 24f) % 7))) return false;
         return retailOpenHours.x <= retailOpenHours.y ? h >= retailOpenHours.x && h < retailOpenHours.y : h >= retailOpenHours.x || h < retailOpenHours.y;
     }
 }

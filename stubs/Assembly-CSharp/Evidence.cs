@@ -8,5 +8,5 @@ public class Evidence : Il2CppSystem.Object
     public Human writer;
     public Human reciever;
     public void MergeDataKeys(DataKey keyOne, DataKey keyTwo) { }
-    public string GetNameForDataKey(DataKey key) => null;
+    public string GetNameForDataKey(DataKey key) => interactable?.GetName();
 }

@@ -18,14 +18,16 @@ public class GameplayController : MonoBehaviour
         public int addID;
         public int bill;
         public float nextPayment;
-        public NewAddress GetAddress() => null;
+        public NewAddress GetAddress() => CityData.Instance != null && CityData.Instance.addressDictionary.TryGetValue(addID, out var a) ? a : null;
     }
     public class LoanDebt : Il2CppSystem.Object
     {
         public int companyID;
         public int debt;
         public float nextPaymentDueBy;
-        public int GetRepaymentAmount() => 0;
+        public int payments;
+        // One instalment, but never more than is left.
+        public int GetRepaymentAmount() => Mathf.Min(payments, debt);
     }
     public static GameplayController Instance;
     public List<Passcode> acquiredPasscodes = new();

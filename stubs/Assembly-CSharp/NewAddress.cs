@@ -20,5 +20,5 @@ public class NewAddress : NewGameLocation
         }
     }
     public void OnDoorKnockByActor(NewDoor dc, float urgency, Actor byWho) { }
-    public NewNode GetDestinationNode() => null;
+    public NewNode GetDestinationNode() => anchorNode;
 }

@@ -10,5 +10,5 @@ public class NewGameLocation : MonoBehaviour
     public List<NewNode.NodeAccess> entrances = new List<NewNode.NodeAccess>();
     public List<NewNode> nodes = new List<NewNode>();
     public NewNode anchorNode;
-    public NewNode.NodeAccess GetMainEntrance() => null;
+    public NewNode.NodeAccess GetMainEntrance() => entrances.Count > 0 ? entrances[0] : null;
 }

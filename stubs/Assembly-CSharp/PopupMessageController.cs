@@ -12,5 +12,9 @@ public class PopupMessageController : MonoBehaviour
     public TextMeshProUGUI titleText;
     public LeftButton OnLeftButton;
     public RightButton OnRightButton;
-    public void PopupMessage(string message, bool leftButton, bool rightButton, string leftText, string rightText, bool anyKey, AffectPauseState pause, bool inputField, string inputText, bool b1, bool b2, bool b3, bool b4, string s1, string s2, bool b5, string s3, bool b6, string s4, string s5, bool b7) { active = true; }
+    public void PopupMessage(string message, bool leftButton, bool rightButton, string leftText, string rightText, bool anyKey, AffectPauseState pause, bool inputField, string inputText, bool b1, bool b2, bool b3, bool b4, string s1, string s2, bool b5, string s3, bool b6, string s4, string s5, bool b7)
+    {
+        active = true;
+        if (inputField && this.inputField != null) this.inputField.text = inputText;
+    }
 }

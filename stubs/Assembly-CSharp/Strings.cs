@@ -6,5 +6,6 @@ public class Strings : Il2CppSystem.Object
     public enum LinkSetting { none, NameAndPasscode }
     public static Dictionary<string, Dictionary<string, DisplayString>> stringTable = new Dictionary<string, Dictionary<string, DisplayString>>();
     public static string Get(string dictionary, string key) => stringTable != null && stringTable.TryGetValue(dictionary, out var d) && key != null && d.TryGetValue(key, out var s) ? s.displayStr : "";
-    public static string GetMainTextFromInteractable(Interactable interactable, LinkSetting link) => "";
+    // The body text of the thing, kept in the evidence text table under its evidence key.
+    public static string GetMainTextFromInteractable(Interactable interactable, LinkSetting link) => Get("evidence.body", interactable?.nEvKey);
 }
