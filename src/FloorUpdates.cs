@@ -80,9 +80,10 @@ namespace SoDPatch
         }
         internal static void Report()
         {
-            if (handed == 0) return;
-            Plugin.Info($"[FLOORS] {handed} floor updates from furnishing threads passed to the main thread");
-            handed = 0;
+            // Read and reset in one step, so a hand-off counted in between is kept for the next report.
+            int n = Interlocked.Exchange(ref handed, 0);
+            if (n == 0) return;
+            Plugin.Info($"[FLOORS] {n} floor updates from furnishing threads passed to the main thread");
         }
     }
     /// <summary>

@@ -221,8 +221,8 @@ namespace SoDPatch
                 Item big = a.vol >= b.vol ? a : b, small = big.it.id == a.it.id ? b : a;
                 if (Holds(big, small)) continue;
                 // Pairs without colliders count as clipping only when they share
-                // the same furniture slot.
-                bool pid = a.it.fsoi == b.it.fsoi && a.it.fsoi >= 0;
+                // the same furniture slot, on the same piece of furniture.
+                bool pid = a.it.fsoi == b.it.fsoi && a.it.fsoi >= 0 && a.it.furnitureParent.Pointer == b.it.furnitureParent.Pointer;
                 // Depth is the real collider penetration when both items have colliders. Otherwise
                 // the value is 1 for a shared non-negative slot and 0 if not, so MinDepth turns it
                 // into a plain yes or no.

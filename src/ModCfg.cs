@@ -164,8 +164,10 @@ static class ModCfg
         if (ranged) next = Math.Max(lo, Math.Min(hi, next));
         next = IsWhole(t) ? Math.Round(next) : Math.Round(next, 4);
         // ChangeType turns the double back into the setting's own type using the invariant
-        // culture.
-        return next == cur ? null : Convert.ChangeType(next, t, System.Globalization.CultureInfo.InvariantCulture);
+        // culture. A step past the type's own limits, such as a byte below 0, overflows there and
+        // is refused like a step at a range's limit.
+        try { return next == cur ? null : Convert.ChangeType(next, t, System.Globalization.CultureInfo.InvariantCulture); }
+        catch (OverflowException) { return null; }
     }
 
     // One step up or down, written and logged by Set.

@@ -169,8 +169,9 @@ namespace SoDPatch
             {
                 Company c = __instance.company;
                 SessionData sd = SessionData.Instance;
-                // A shop that is closed when the window opens gets no note.
-                if (c == null || sd == null || !c.IsOpenAtThisTime(sd.gameTime)) return;
+                // A shop that is closed when the window opens gets no note, nor does any shop once
+                // ShopClosingSoon is turned off.
+                if (!closing.Value || c == null || sd == null || !c.IsOpenAtThisTime(sd.gameTime)) return;
                 Vector2 hours = c.retailOpenHours;
                 // Equal opening and closing hours are treated as open round the clock.
                 if (Mathf.Approximately(hours.x, hours.y)) return;   // never closes

@@ -26,6 +26,7 @@ public class TestMod : BasePlugin
     public ConfigEntry<int> Volume;
     public ConfigEntry<KeyCode> Key;
     public ConfigEntry<string> Title;
+    public ConfigEntry<byte> Level;
 
     public override void Load()
     {
@@ -34,6 +35,7 @@ public class TestMod : BasePlugin
         Volume = Config.Bind("Sound", "Volume", 50, new ConfigDescription("How loud.", new AcceptableValueRange<int>(0, 100)));
         Key = Config.Bind("Keys", "OpenMenu", KeyCode.F7, "Opens it.");
         Title = Config.Bind("Keys", "Title", "Hello", "Its title.");
+        Level = Config.Bind("Keys", "Level", (byte)0, "Its level.");
     }
 }
 
@@ -161,15 +163,15 @@ public class ModSettingsTests : IDisposable
         var list = Rows(mm);
         Assert.Contains($"Info: [MODSET] list opened, {list.Length} mods", log);
         Assert.Contains(list, r => r.text.text.StartsWith("Alnotra's Assortment  <alpha=#88>"));
-        var other = Array.FindIndex(list, r => r.text.text == "Other Mod  <alpha=#88>5 settings<alpha=#FF>");
+        var other = Array.FindIndex(list, r => r.text.text == "Other Mod  <alpha=#88>6 settings<alpha=#FF>");
         EventSystem.current.SetSelectedGameObject(list[other].gameObject);
         Harness.Run(0.02f);
-        Assert.Equal("Other Mod: 5 settings in test.other.cfg", Hint(mm));
+        Assert.Equal("Other Mod: 6 settings in test.other.cfg", Hint(mm));
 
         log = Harness.During(() => Click(list[other]));
-        Assert.Contains("Info: [MODSET] opened Other Mod, 5 settings", log);
+        Assert.Contains("Info: [MODSET] opened Other Mod, 6 settings", log);
         var rows = Rows(mm);
-        Assert.Equal(new[] { "Enabled:  On", "Speed:  Slow", "Volume:  50", "Open Menu:  F7", "Title:  Hello" }, rows.Select(r => r.text.text));
+        Assert.Equal(new[] { "Enabled:  On", "Speed:  Slow", "Volume:  50", "Open Menu:  F7", "Title:  Hello", "Level:  0" }, rows.Select(r => r.text.text));
         Assert.Equal("Turns it on. Default: On. A, Enter or left/right to change.", Hint(mm));
 
         log = Harness.During(() => Click(rows[0]));
@@ -216,6 +218,13 @@ public class ModSettingsTests : IDisposable
         Assert.Equal("* Volume:  90", rows[2].text.text);
         Assert.Contains("Volume = 90", File.ReadAllText(m.Config.ConfigFilePath));
         Assert.Same(rows[2].gameObject, EventSystem.current.currentSelectedGameObject);
+
+        // A byte with no range takes no step below 0, its type's own limit.
+        EventSystem.current.SetSelectedGameObject(rows[5].gameObject);
+        Harness.Run(0.02f);
+        log = Harness.During(() => Key(KeyCode.LeftArrow));
+        Assert.Equal(new string[0], log);
+        Assert.Equal("Level:  0", rows[5].text.text);
     }
 
     [Fact]
