@@ -223,12 +223,12 @@ static class ModCfg
         if (Range(e, out double lo, out double hi))
         {
             double cur = Convert.ToDouble(v);
-            double stepv = IsWhole(t) ? Math.Max(1, Math.Round((hi - lo) <= 20 ? 1 : (hi - lo) / 10)) : (hi - lo) / 10;
+            double step = IsWhole(t) ? Math.Max(1, Math.Round((hi - lo) <= 20 ? 1 : (hi - lo) / 10)) : (hi - lo) / 10;
             // Example for a float in 0..1 stepping by 0.1: from 0.95 the sum 1.05 is past 1.001
             // and wraps to 0. An int in 0..10 at 10 becomes 11 and wraps to 0.
-            double next = cur + stepv;
+            double next = cur + step;
             // A step that only just passes the top lands on it; one well past it wraps to the bottom.
-            if (next > hi + stepv * 0.01) next = lo;
+            if (next > hi + step * 0.01) next = lo;
             else if (next > hi) next = hi;
             next = IsWhole(t) ? Math.Round(next) : Math.Round(next, 4);
             return Convert.ChangeType(next, t, System.Globalization.CultureInfo.InvariantCulture);

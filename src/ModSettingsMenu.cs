@@ -352,7 +352,6 @@ internal static class ModSettingsMenu
         if (cur?.rect == null ||
             Vector2.Distance(cur.rect.anchoredPosition, cur.onscreenAnchoredPosition) <= 1f) return;
 
-        // Run the motion enumerator by hand, at most 128 steps.
         var pass = mm.MenuMotion(true);
         // Each call drains at most 128 steps of a fresh motion enumerator, so one frame never
         // spins without limit.
@@ -385,8 +384,8 @@ internal static class ModSettingsMenu
         }
         var area = settings.rect.Find("ButtonArea");
         var from = (area?.Find("Streaming") ?? area?.Find("Graphics"))?.GetComponent<ButtonController>();
-        var page = window.rect.Find("Components/Scroll View/Viewport/Content/VsyncToggle");
-        var label = page?.Find("LabelText")?.GetComponent<TextMeshProUGUI>();
+        var row = window.rect.Find("Components/Scroll View/Viewport/Content/VsyncToggle");
+        var label = row?.Find("LabelText")?.GetComponent<TextMeshProUGUI>();
         if (from == null || label == null)
         {
             Plugin.L.LogWarning("[MODSET] no button or label to copy");
@@ -396,7 +395,7 @@ internal static class ModSettingsMenu
         modelLabel = label;
         // The width is the VsyncToggle row's width less 9, but never under 600: a 1000-wide row
         // gives 991, a 500-wide row gives 600.
-        modelWidth = Math.Max(600f, page.GetComponent<RectTransform>().sizeDelta.x - 9f);
+        modelWidth = Math.Max(600f, row.GetComponent<RectTransform>().sizeDelta.x - 9f);
 
         ButtonController back = null;
         for (var i = 0; i < settings.buttons.Count; i++)
@@ -565,7 +564,7 @@ internal static class ModSettingsMenu
         txt.alignment = center ? TextAlignmentOptions.Center : TextAlignmentOptions.MidlineLeft;
         Position(go.GetComponent<RectTransform>(), 0f, pg.Y, pg.Width, h);
         go.SetActive(true);
-        pg.Y += h + 6f;
+        pg.Y += h + Gap;
         // Labels go into Rows with no button, which Show, Finish and RowOf skip.
         pg.Rows.Add((go, null, null, null));
     }
@@ -673,9 +672,9 @@ internal static class ModSettingsMenu
         // With the viewport from -200 to 200 and an 8 margin, a row top at 230 gives dy -38,
         // moving the content down until that top sits at 192; a row bottom at -215 gives dy 23.
         float dy = 0f;
-        const float eps = 8f;
-        if (top > r.yMax - eps) dy = -(top - (r.yMax - eps));
-        else if (bottom < r.yMin + eps) dy = r.yMin + eps - bottom;
+        const float margin = 8f;
+        if (top > r.yMax - margin) dy = -(top - (r.yMax - margin));
+        else if (bottom < r.yMin + margin) dy = r.yMin + margin - bottom;
         if (dy == 0f) return;
 
         // The body's y offset is kept between 0 (top) and the body height less the viewport
@@ -818,11 +817,9 @@ internal static class ModSettingsMenu
             Label(hub, $"{mods.Count} mods with {n} settings. Pick a mod.", 36f, true);
             foreach (var m in mods)
             {
-                // Each closure gets its own copy of the loop variable for the mod it opens.
-                var m2 = m;
                 var count = m.Entries.Count;
                 Row(hub, $"{m.Name}  <alpha=#88>{count} setting{(count == 1 ? "" : "s")}<alpha=#FF>",
-                    () => OpenMod(m2), m, null);
+                    () => OpenMod(m), m, null);
             }
             Finish(hub);
             Show(hub, 0);
@@ -858,8 +855,7 @@ internal static class ModSettingsMenu
                     section = e.Definition.Section;
                     Label(detail, "<alpha=#AA>" + ModCfg.Words(section) + "<alpha=#FF>", 34f, true);
                 }
-                var e2 = e;
-                Row(detail, Text(e), () => Press(e2), m, e);
+                Row(detail, Text(e), () => Press(e), m, e);
             }
             Finish(detail);
             Show(detail, 0);
@@ -1220,7 +1216,6 @@ internal static class ModSettingsMenu
         if (!b.interactable || clickFrame == Time.frameCount) return false;
         if (Popup() || typing) return false;
 
-        // Without mouse input, only the button the game has selected may be pressed.
         var ctl = InputController.Instance;
         // Without mouse input, a click on any button but the one the game has selected is dropped.
         if (ctl != null && !ctl.mouseInputMode)
