@@ -216,7 +216,7 @@ internal static class ComputerPasswords
             return;
         }
         List<string> names = new List<string>();
-        ComputerOSMultiSelectElement known_one = null;
+        ComputerOSMultiSelectElement knownOne = null;
         // Walks every row so that the log lists all people, but keeps only the first known one in
         // list order.
         for (int i = 0; i < options.Count; i++)
@@ -226,9 +226,9 @@ internal static class ComputerPasswords
             GameplayController.Passcode code = h?.passcode;
             bool match = code != null && IsKnown(code, known);
             names.Add(Who(h) + (match ? " (known)" : ""));
-            if (match && known_one == null)
+            if (match && knownOne == null)
             {
-                known_one = el;
+                knownOne = el;
             }
         }
         if (logs < 30)
@@ -238,7 +238,7 @@ internal static class ComputerPasswords
         }
         // Nothing to do when no listed person is known, or when the first known one is already the
         // selected row; this keeps the hook from picking the same row over and over.
-        if (known_one == null || (list.selected != null && known_one.Pointer == list.selected.Pointer))
+        if (knownOne == null || (list.selected != null && knownOne.Pointer == list.selected.Pointer))
         {
             return;
         }
@@ -249,13 +249,13 @@ internal static class ComputerPasswords
         try
         {
             int before = calls;
-            list.SetSelected(known_one);
-            Plugin.Info("[LOGIN] picked " + Who(known_one.option?.human) + " instead, whose password is known");
+            list.SetSelected(knownOne);
+            Plugin.Info("[LOGIN] picked " + Who(knownOne.option?.human) + " instead, whose password is known");
             ComputerOSMultiSelectElement now = list.selected;
             // If the counter did not move, the selection change did not run the hook. When the
             // selection really is the wanted row, the hook is run here by hand, with the flag
             // cleared first so that run behaves like a normal pick.
-            if (calls == before && now != null && now.Pointer == known_one.Pointer)
+            if (calls == before && now != null && now.Pointer == knownOne.Pointer)
             {
                 // SetSelected did not run OnNewUserSelected, run it here
                 switching = false;

@@ -11,7 +11,6 @@ using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace SoDPatch;
 
@@ -21,7 +20,7 @@ namespace SoDPatch;
 /// While the player's own use of a computer runs, a usage point that a citizen occupies is treated as
 /// free, so the player can still use it. A usage point the player occupies stays occupied.
 /// </summary>
-internal static partial class CruncherPeek
+internal static class CruncherPeek
 {
     internal static ConfigEntry<bool> On;
 

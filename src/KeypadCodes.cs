@@ -32,12 +32,12 @@ namespace SoDPatch
                 "A code that opens a keypad goes on your passcode list, also when the game itself misses it.");
             // When the option is off, neither patch is applied.
             if (!enabled.Value) return;
-            var m = AccessTools.Method(typeof(KeypadController), "SubmitCode", null);
+            var m = AccessTools.Method(typeof(KeypadController), "SubmitCode");
             if (m == null) { Plugin.L.LogWarning("[KEYCODES] SubmitCode not found"); return; }
             h.Patch(m, postfix: new HarmonyMethod(typeof(KeypadCodes), nameof(After)));
             // Diagnostic: what the passcode list shows when it updates, against
             // what the game knows.
-            var ul = AccessTools.Method(typeof(PasscodesController), "UpdateListDisplay", null);
+            var ul = AccessTools.Method(typeof(PasscodesController), "UpdateListDisplay");
             // Priority.Last runs this postfix after other postfixes on the method. If the method
             // is not found, the patch is skipped without a warning.
             if (ul != null) h.Patch(ul, postfix: new HarmonyMethod(typeof(KeypadCodes), nameof(Listed)) { priority = Priority.Last });

@@ -41,7 +41,7 @@ namespace SoDPatch
         /// Joins the digits with no separator for log text, so [4,0,1,7] reads as 4017; a null list
         /// gives "?".
         /// </summary>
-        private static string D(Il2CppSystem.Collections.Generic.List<int> d)
+        private static string Digits(Il2CppSystem.Collections.Generic.List<int> d)
         { if (d == null) return "?"; var b = new System.Text.StringBuilder(); for (int i = 0; i < d.Count; i++) b.Append(d[i]); return b.ToString(); }
 
         internal static void Apply(Harmony h, BasePlugin plugin)
@@ -171,7 +171,7 @@ namespace SoDPatch
                     // decimalClock holds hours with a fraction, so 14.5 prints as 14:30; if the
                     // session data cannot be read, the time is left out.
                     try { var s = SessionData.Instance; when = $"day {s.dayInt} {(int)s.decimalClock:00}:{(int)((s.decimalClock % 1f) * 60f):00}"; } catch { }
-                    Plugin.Info($"[PASSCODES] the {mine.type} password of '{owner}' (id {mine.id}) is no longer the one you found: was {D(mine.GetDigits())}, now {D(cur.GetDigits())}, {when}, {(first ? "first check after a load" : "during play")}");
+                    Plugin.Info($"[PASSCODES] the {mine.type} password of '{owner}' (id {mine.id}) is no longer the one you found: was {Digits(mine.GetDigits())}, now {Digits(cur.GetDigits())}, {when}, {(first ? "first check after a load" : "during play")}");
                     // With following off, the old card stays and only the log line above records
                     // the change.
                     if (follow.Value)
@@ -199,9 +199,9 @@ namespace SoDPatch
                 // The code comes from the interactable the player is looking at as the keypad
                 // opens. Its current digits are typed, so a match by type and id also works when
                 // the stored card's digits are older.
-                var r = it?.GetPasswordSource();
-                if (r == null || !Known(r)) return;
-                __instance.OnInputCode(r.GetDigits());
+                var code = it?.GetPasswordSource();
+                if (code == null || !Known(code)) return;
+                __instance.OnInputCode(code.GetDigits());
                 Plugin.Info("[PASSCODES] typed a known code into a keypad");
             }
             catch (Exception e) { if (logs++ < 60) Plugin.L.LogWarning("[PASSCODES] keypad " + e.GetType().Name + " " + e.Message); }

@@ -84,10 +84,6 @@ namespace SoDPatch
         /// Native pointers of the interactables already read on hover this session.
         /// </summary>
         static readonly HashSet<IntPtr> readOnHover = new HashSet<IntPtr>();
-        /// <summary>
-        /// Holds the people list that the local function in FromString appends to.
-        /// </summary>
-        struct BoxedPeople { public List<Human> people; }
         static IntPtr lastLooked;
         /// <summary>
         /// Set by ListBefore only when it reversed the list, so ListAfter reverses it back exactly
@@ -200,15 +196,15 @@ namespace SoDPatch
             var found = new HashSet<string>();
             foreach (System.Text.RegularExpressions.Match m in Digits.Matches(text)) found.Add(m.Value);   // which codes the text names
             if (found.Count == 0) return false;
-            var box = new BoxedPeople { people = new List<Human>() };
+            var people = new List<Human>();
             // People are kept unique by native pointer, so one person who is both writer and owner
             // is considered once.
-            void add(Human h) { if (h != null && !box.people.Exists(x => x.Pointer == h.Pointer)) box.people.Add(h); }
+            void add(Human h) { if (h != null && !people.Exists(x => x.Pointer == h.Pointer)) people.Add(h); }
             add(it?.belongsTo); add(ev?.writer); add(ev?.reciever); add(ev?.belongsTo);
             // The Human is set only for a person's own code; place codes and the note's code carry
             // null and skip the naming check.
             var cands = new List<(GameplayController.Passcode, string, Human)>();
-            foreach (Human h in box.people)
+            foreach (Human h in people)
             {
                 if (h.passcode != null) cands.Add((h.passcode, h.GetCitizenName(), h));
                 foreach ((GameplayController.Passcode pc, string pn) in Places(h)) cands.Add((pc, pn, null));
@@ -256,9 +252,9 @@ namespace SoDPatch
                 if (it != null) DropNoteEntry(it, dg);
                 if (logs++ < 200) Plugin.Info("[NOTECODES] " + id + ": learned the code of " + pn + " from the note's text (" + how + ")");
                 // Doors of every linked person that share these digits are added silently.
-                foreach (Human h in box.people) AlsoDoors(pc, h, false);
+                foreach (Human h in people) AlsoDoors(pc, h, false);
             }
-            if (!any && logs++ < 200) Plugin.Info("[NOTECODES] " + id + " (" + how + "): text shows " + string.Join("/", found) + " but no code of the " + box.people.Count + " people linked to it matches");
+            if (!any && logs++ < 200) Plugin.Info("[NOTECODES] " + id + " (" + how + "): text shows " + string.Join("/", found) + " but no code of the " + people.Count + " people linked to it matches");
             // True when any candidate's digits appear in the text, even if every such code was
             // already known or merely filed.
             return any;
@@ -344,7 +340,7 @@ namespace SoDPatch
                 Il2CppSystem.Collections.Generic.List<PasscodesEntryController> spawned = __instance?.spawnedEntries;
                 // Fewer than two rows need no reordering, nor does the game's own order.
                 if (l == null || spawned == null || spawned.Count < 2 || !newestFirst.Value) return __exception;
-                var list = new List<(int, int, Transform)>();   // (list index, sibling slot, row)
+                var list = new List<(int index, int slot, Transform row)>();
                 for (int i = 0; i < spawned.Count; i++)
                 {
                     PasscodesEntryController e = spawned[i];
@@ -357,11 +353,11 @@ namespace SoDPatch
                 }
                 // The rows' current sibling slots are reused, so other children of the parent keep
                 // their places.
-                var slots = list.ConvertAll(o => o.Item2); slots.Sort();
+                var slots = list.ConvertAll(o => o.slot); slots.Sort();
                 // With rows for list indices 0, 1, 2 in slots 3, 4, 5, the row for 2 gets slot 3
                 // and the row for 0 gets slot 5: newest on top.
-                list.Sort((a, b) => b.Item1.CompareTo(a.Item1));  // list order: last first
-                for (int k = 0; k < list.Count; k++) list[k].Item3.SetSiblingIndex(slots[k]);
+                list.Sort((a, b) => b.index.CompareTo(a.index));  // list order: last first
+                for (int k = 0; k < list.Count; k++) list[k].row.SetSiblingIndex(slots[k]);
             }
             catch (Exception e) { if (logs++ < 40) Plugin.L.LogWarning("[NOTECODES] order " + e.GetType().Name + " " + e.Message); }
             return __exception;

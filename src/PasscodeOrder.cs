@@ -92,20 +92,20 @@ internal static class PasscodeOrder
         Il2CppSystem.Collections.Generic.List<GameplayController.Passcode> known,
         Il2CppSystem.Collections.Generic.List<PasscodesEntryController> rows)
     {
-        var order = new System.Collections.Generic.List<(int, PasscodesEntryController)>();
+        var order = new System.Collections.Generic.List<(int slot, PasscodesEntryController row)>();
         // Rows are ranked by sibling index, which is their order on screen, not by their place in
         // spawnedEntries.
         for (int i = 0; i < rows.Count; i++) if (rows[i] != null) order.Add((rows[i].transform.GetSiblingIndex(), rows[i]));
-        order.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+        order.Sort((a, b) => a.slot.CompareTo(b.slot));
         var first = new System.Collections.Generic.List<string>();
-        for (int i = 0; i < order.Count && i < 3; i++) first.Add(Owner(order[i].Item2));
+        for (int i = 0; i < order.Count && i < 3; i++) first.Add(Owner(order[i].row));
         // Stays -1 when the newest code has no row, and the log prints that as row 0.
         int newestRow = -1;
         // Report runs while the list is still reversed, so known[0] is the newest code there.
         GameplayController.Passcode? newest = lastAdded ?? (known.Count > 0 ? known[0] : null);
         for (int i = 0; i < order.Count; i++)
-            if (newest != null && order[i].Item2.passcode != null
-                && order[i].Item2.passcode.Pointer == newest.Pointer) { newestRow = i; break; }
+            if (newest != null && order[i].row.passcode != null
+                && order[i].row.passcode.Pointer == newest.Pointer) { newestRow = i; break; }
         TMPro.TMP_InputField? box = pc.searchInputField;
         Plugin.Info($"[PASSORDER] {(pc.isMini ? "small list" : "list")}: {rows.Count} rows of {known.Count} codes, "
             + $"newest code is row {newestRow + 1} (0 = not shown), top: {string.Join(", ", first)}; "
@@ -172,10 +172,10 @@ internal static class PasscodeOrder
                 return;
             }
             // Captured before the turn, so the log can show both ends before and after.
-            string firstAfter = Digits(l[0]) + " .. " + Digits(l[l.Count - 1]);
+            string endsBefore = Digits(l[0]) + " .. " + Digits(l[l.Count - 1]);
             Turn(l);
             if (logs < 12)
-                Plugin.Info($"[PASSORDER] turned {l.Count} codes: first..last was {firstAfter}, now {Digits(l[0])} .. {Digits(l[l.Count - 1])}; newest learned {Digits(lastAdded)}");
+                Plugin.Info($"[PASSORDER] turned {l.Count} codes: first..last was {endsBefore}, now {Digits(l[0])} .. {Digits(l[l.Count - 1])}; newest learned {Digits(lastAdded)}");
             // Set only after Turn returns; if Turn throws, After will not reverse the list again.
             turned = true;
             if (logs++ < 5) Plugin.Info($"[PASSORDER] {l.Count} known codes listed newest first");

@@ -31,7 +31,7 @@ internal static class ShopPasswords
             Plugin.L.LogWarning("[SHOPTALK] ExecuteDialog not found");
             return;
         }
-        h.Patch(exec, postfix: new HarmonyMethod(typeof(ShopPasswords), "After"));
+        h.Patch(exec, postfix: new HarmonyMethod(typeof(ShopPasswords), nameof(After)));
         Plugin.Info("[SHOPTALK] logging dialog at businesses");
     }
 

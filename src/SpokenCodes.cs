@@ -54,10 +54,10 @@ internal static class SpokenCodes
             if (sd == null || !sd.startedGame || Player.Instance == null) return;
 
             // The citizen behind the evidence, if it is a citizen's evidence.
-            Human H = __instance?.TryCast<EvidenceCitizen>()?.witnessController;
+            Human citizen = __instance?.TryCast<EvidenceCitizen>()?.witnessController;
             // TryCast gives null for evidence that is not a citizen's, and citizens with no
             // passcode also end here.
-            GameplayController.Passcode p = H?.passcode;
+            GameplayController.Passcode p = citizen?.passcode;
             var gc = GameplayController.Instance;
             if (p == null || gc?.acquiredPasscodes == null) return;
 
@@ -76,7 +76,7 @@ internal static class SpokenCodes
 
             // Adds the citizen's own passcode.
             gc.AddPasscode(p, true);
-            if (logs++ < 40) Plugin.Info($"[SPOKEN] {H.GetCitizenName()} told you their passcode ({p.type} {p.id}): now known");
+            if (logs++ < 40) Plugin.Info($"[SPOKEN] {citizen.GetCitizenName()} told you their passcode ({p.type} {p.id}): now known");
         }
         catch (Exception e) { if (logs++ < 40) Plugin.L.LogWarning("[SPOKEN] " + e.GetType().Name + " " + e.Message); }
     }

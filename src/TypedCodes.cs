@@ -14,7 +14,6 @@ using HarmonyLib;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using UnityEngine;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace SoDPatch
 {
@@ -42,8 +41,8 @@ namespace SoDPatch
         /// Each entry is the index a code had in the acquired list and the code itself, kept in
         /// ascending index order.
         /// </summary>
-        private static readonly List<(int, GameplayController.Passcode)> hidden
-            = new List<(int, GameplayController.Passcode)>();
+        private static readonly List<(int index, GameplayController.Passcode code)> hidden
+            = new List<(int index, GameplayController.Passcode code)>();
         // hidden codes the game tried to add again
         private static int readds;
         // the hidden codes were put back for the list display
@@ -241,7 +240,7 @@ namespace SoDPatch
                 // Removed back to front so earlier indexes stay valid: index 3 goes first, then 1,
                 // leaving A,C.
                 for (int i = hidden.Count - 1; i >= 0; i--)
-                    list.RemoveAt(hidden[i].Item1);
+                    list.RemoveAt(hidden[i].index);
                 if (hidden.Count > 0 && logs++ < 50)
                     Plugin.Info("[TYPED] " + hidden.Count + " known codes not typed yet, so not filled in here");
             }
@@ -272,10 +271,10 @@ namespace SoDPatch
                 if (hidden.Count == 0 || newCode == null) return true;
                 foreach (var entry in hidden)
                 {
-                    GameplayController.Passcode c = entry.Item2;
+                    GameplayController.Passcode c = entry.code;
                     // Compared by native object pointer, since two interop wrappers of one code
                     // need not be the same managed object.
-                    if (c != null && (IntPtr)((Il2CppObjectBase)c).Pointer == ((Il2CppObjectBase)newCode).Pointer)
+                    if (c != null && c.Pointer == newCode.Pointer)
                     {
                         if (readds++ < 20) Plugin.Info("[TYPED] kept a hidden code from being added a second time");
                         return false;
@@ -315,7 +314,7 @@ namespace SoDPatch
                 if (list != null)
                     // put back in the order they were taken out, so they land in their old places
                     foreach (var entry in hidden)
-                        list.Insert(Math.Min(entry.Item1, list.Count), entry.Item2);
+                        list.Insert(Math.Min(entry.index, list.Count), entry.code);
             }
             catch (Exception e) { Plugin.L.LogWarning("[TYPED] put back " + e.Message); }
             // hidden is cleared even when reinsertion fails.
