@@ -55,9 +55,9 @@ internal static class ApartmentNumbers
                     string preset = addr?.addressPreset?.name ?? "";
                     if (preset.IndexOf("apartment", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     place++;
-                    string name = ((UnityEngine.Object)addr).name ?? "";
+                    string name = addr.name ?? "";
                     if (HasDigit(name)) continue;
-                    ((UnityEngine.Object)addr).name = name + " " + (it.Current.Key * 100 + place);
+                    addr.name = name + " " + (it.Current.Key * 100 + place);
                     numbered++;
                 }
             }

@@ -42,13 +42,12 @@ namespace SoDPatch {
                     new HarmonyMethod(typeof(BoardGuard), nameof(ZoomAfter)));
             else Plugin.L.LogWarning("[BOARDGUARD] zoom update not found");
 
-            Type u = typeof(ScrollRect);
             foreach (string m in new[] { "OnBeginDrag", "OnDrag", "OnScroll" }) {
-                MethodInfo sr = AccessTools.Method(u, m);
-                if (sr == null) { Plugin.L.LogWarning($"[BOARDGUARD] {m} not found"); continue; }
+                MethodInfo handler = AccessTools.Method(typeof(ScrollRect), m);
+                if (handler == null) { Plugin.L.LogWarning($"[BOARDGUARD] {m} not found"); continue; }
                 // Every ScrollRect in the game gets this prefix, and ScrollBefore narrows it down
                 // to the board.
-                h.Patch(sr, new HarmonyMethod(typeof(BoardGuard), nameof(ScrollBefore)));
+                h.Patch(handler, new HarmonyMethod(typeof(BoardGuard), nameof(ScrollBefore)));
             }
             Plugin.Info("[BOARDGUARD] case board kept still under windows");
         }
@@ -73,8 +72,8 @@ namespace SoDPatch {
                 if (z != null && z.scroll != null && z.scroll.Pointer == sr.Pointer) return true;
             } catch { }
             try {
-                ZoomContent z2 = sr.GetComponent<ZoomContent>() ?? sr.GetComponentInChildren<ZoomContent>();
-                return z2 != null && z2.viewportMouseOver != null && z2.viewportMouseOver.Pointer == board.Pointer;
+                ZoomContent z = sr.GetComponent<ZoomContent>() ?? sr.GetComponentInChildren<ZoomContent>();
+                return z != null && z.viewportMouseOver != null && z.viewportMouseOver.Pointer == board.Pointer;
             } catch { return false; }
         }
 

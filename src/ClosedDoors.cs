@@ -113,7 +113,7 @@ namespace SoDPatch {
             // Sorted so that Days can find runs of consecutive numbers.
             closed.Sort();
             if (closed.Count > 0) {
-                if (compact) return s + ", shut " + Days(closed) + (compact ? "" : ".");
+                if (compact) return s + ", shut " + Days(closed);
                 var names = new List<string>();
                 foreach (int d in closed) {
                     string n = ((SessionData.WeekDay)d).ToString();

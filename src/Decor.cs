@@ -112,9 +112,9 @@ namespace SoDPatch
                     (typeof(DecorController), "SetSelected"),
                 })
                 {
-                    var m1 = AccessTools.Method(type, method);
-                    if (m1 != null)
-                        h.Patch(m1, prefix: new HarmonyMethod(typeof(Decor), nameof(Picked)) { priority = Priority.First });
+                    var target = AccessTools.Method(type, method);
+                    if (target != null)
+                        h.Patch(target, prefix: new HarmonyMethod(typeof(Decor), nameof(Picked)) { priority = Priority.First });
                 }
                 var p = AccessTools.Method(typeof(SessionData), "PauseGame");
                 if (p != null)
@@ -293,7 +293,7 @@ namespace SoDPatch
                     if (retried) continue;
                     var wcc = WccOf(c);
                     if (wcc == null) continue;
-                    var v = (TabOf(c), wcc.page, SearchOf(c)?.text ?? "");
+                    var v = (list: TabOf(c), page: wcc.page, search: SearchOf(c)?.text ?? "");
                     // A view is kept only when two samples a quarter second apart agree and it
                     // differs from the stored one. Example: tab 2 page 3 seen at 0.0 s and again
                     // at 0.25 s is stored; a tab passed through for one sample is not.
@@ -302,7 +302,7 @@ namespace SoDPatch
                         lists[kind] = v;
                         saved = true;
                         if (viewLogs++ < 60)
-                            Plugin.Info($"[DECOR] {kind} view kept: list {v.Item1}, page {v.Item2}{(v.Item3.Length > 0 ? $", search '{v.Item3}'" : "")}");
+                            Plugin.Info($"[DECOR] {kind} view kept: list {v.list}, page {v.page}{(v.search.Length > 0 ? $", search '{v.search}'" : "")}");
                     }
                     // Updated on every pass, so a view must persist across consecutive samples
                     // before it is stored.
@@ -320,7 +320,7 @@ namespace SoDPatch
             {
                 var lines = new List<string>();
                 foreach (var kv in lists)
-                    lines.Add(kv.Key + "\t" + kv.Value.list + "\t" + kv.Value.page + "\t" + kv.Value.search.Replace('\t', ' ').Replace('\n', ' ').Replace('\r', ' '));
+                    lines.Add(kv.Key + Tab + kv.Value.list + Tab + kv.Value.page + Tab + kv.Value.search.Replace(Tab, ' ').Replace('\n', ' ').Replace('\r', ' '));
                 File.WriteAllLines(ViewFile, lines);
             }
             catch (Exception e) { if (viewLogs++ < 60) Plugin.L.LogWarning("[DECOR] save view " + e.Message); }
@@ -333,11 +333,11 @@ namespace SoDPatch
                 if (!File.Exists(ViewFile)) return;
                 foreach (var line in File.ReadAllLines(ViewFile))
                 {
-                    var f = line.Split('\t');
+                    var f = line.Split(Tab);
                     // Lines with fewer than three fields or non-numeric tab or page are skipped. A
                     // missing fourth field loads as an empty search.
-                    if (f.Length >= 3 && int.TryParse(f[1], out var a) && int.TryParse(f[2], out var b))
-                        lists[f[0]] = (a, b, f.Length > 3 ? f[3] : "");
+                    if (f.Length >= 3 && int.TryParse(f[1], out var tab) && int.TryParse(f[2], out var page))
+                        lists[f[0]] = (tab, page, f.Length > 3 ? f[3] : "");
                 }
                 Plugin.Info($"[DECOR] {lists.Count} decor list views kept from last time");
             }
@@ -481,11 +481,11 @@ namespace SoDPatch
         }
 
         // Whether a decor window other than the one holding this controller is open.
-        private static bool OtherDecorShown(DecorController not)
+        private static bool OtherDecorShown(DecorController closing)
         {
             // Searches parents including inactive ones. Without an owning window, nothing can be
             // compared, so the answer is false.
-            var mine = not != null ? not.GetComponentInParent<InfoWindow>(true) : null;
+            var mine = closing != null ? closing.GetComponentInParent<InfoWindow>(true) : null;
             if (mine == null) return false;
             foreach (var w in OpenWindows())
                 if (w != null && w.Pointer != mine.Pointer && w.gameObject.activeInHierarchy && IsDecorWindow(w)) return true;
@@ -644,7 +644,7 @@ namespace SoDPatch
         {
             // Counts every call, including repeats that are not logged, so the totals in each line
             // cover all frames.
-            counter = counter + 1;
+            counter++;
             // Note is called once per frame while a piece is held, so identical consecutive lines
             // are dropped.
             if (text == lastLogged) return;

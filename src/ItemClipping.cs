@@ -149,8 +149,7 @@ namespace SoDPatch
                 {
                     Interactable it = list[i];
                     if (it == null || !seen.Add(it.id)) continue;
-                    string cls;
-                    if (!Eligible(it, out cls)) continue;
+                    if (!Eligible(it, out string cls)) continue;
                     // Items with no enabled renderer are skipped.
                     if (!BoundsOf(it.spawnedObject.transform, out Bounds b)) continue;
                     float v = b.size.x * b.size.y * b.size.z;
@@ -222,11 +221,11 @@ namespace SoDPatch
                 if (Holds(big, small)) continue;
                 // Pairs without colliders count as clipping only when they share
                 // the same furniture slot, on the same piece of furniture.
-                bool pid = a.it.fsoi == b.it.fsoi && a.it.fsoi >= 0 && a.it.furnitureParent.Pointer == b.it.furnitureParent.Pointer;
+                bool sameSlot = a.it.fsoi == b.it.fsoi && a.it.fsoi >= 0 && a.it.furnitureParent.Pointer == b.it.furnitureParent.Pointer;
                 // Depth is the real collider penetration when both items have colliders. Otherwise
                 // the value is 1 for a shared non-negative slot and 0 if not, so MinDepth turns it
                 // into a plain yes or no.
-                float depth = a.cols.Length > 0 && b.cols.Length > 0 ? Depth(a.cols, Vector3.zero, b.cols) : (pid ? 1f : 0f);
+                float depth = a.cols.Length > 0 && b.cols.Length > 0 ? Depth(a.cols, Vector3.zero, b.cols) : (sameSlot ? 1f : 0f);
                 if (depth < MinDepth) continue;
                 // The smaller item moves, unless it is a telephone or a computer.
                 Item mover = small, other = big;
@@ -234,7 +233,7 @@ namespace SoDPatch
                 // If TryMove finds no spot it returns false and nothing is marked, so both items
                 // keep being tested against later items.
                 if (TryMove(mover, items, room,
-                    "was inside " + Name(other.it) + " (" + (depth * 100f).ToString("0.0") + " cm" + (pid ? ", same slot" : "") + ")"))
+                    "was inside " + Name(other.it) + " (" + (depth * 100f).ToString("0.0") + " cm" + (sameSlot ? ", same slot" : "") + ")"))
                 {
                     moved.Add(mover.it.id); n++;
                     // The moved item's bounds follow it, so later spots are cleared against where it now stands.
@@ -289,8 +288,8 @@ namespace SoDPatch
             float top = float.MinValue;
             foreach (var h in Phys.RaycastAll(c, Vector3.down, 0.5f + x.b.size.y + 0.05f))
             {
-                Vector3 p = h.Item1;
-                Transform o = h.Item2;
+                Vector3 p = h.point;
+                Transform o = h.transform;
                 // Only hits on the item's own furniture count, never hits on the item itself.
                 if (!o.IsChildOf(ft) || o.IsChildOf(x.t)) continue;
                 // Hits within 4 mm of the bottom or 2 mm of the top are ignored. With the bottom
@@ -315,8 +314,8 @@ namespace SoDPatch
             float best = float.NaN;
             foreach (var h in Phys.RaycastAll(p, Vector3.down, 0.8f))
             {
-                Vector3 c = h.Item1;
-                Transform o = h.Item2;
+                Vector3 c = h.point;
+                Transform o = h.transform;
                 if (o.IsChildOf(x.t) || !o.IsChildOf(ft)) continue;
                 if (Mathf.Abs(c.y - near) > 0.02f) continue;
                 if (float.IsNaN(best) || c.y > best) best = c.y;

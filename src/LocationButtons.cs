@@ -26,7 +26,7 @@ static class LocationButtons
     /// <summary>
     /// Holds the candidate list that Add appends to; Candidates passes it by ref.
     /// </summary>
-    struct L { public List<NewNode> list; }
+    struct NodeList { public List<NewNode> list; }
 
     /// <summary>
     /// Read on every call, so switching it off at run time stops the patches from acting; they are
@@ -117,7 +117,7 @@ static class LocationButtons
         // Sources are tried in a fixed order, each in its own try, so one that throws does not
         // stop the rest. Add drops nulls, no-access nodes and repeats, such as the main entrance
         // turning up again among the entrances.
-        var l = new L { list = new List<NewNode>() };
+        var l = new NodeList { list = new List<NewNode>() };
         try { Add(loc.thisAsAddress?.GetDestinationNode(), ref l); } catch { }
         try
         {
@@ -253,7 +253,7 @@ static class LocationButtons
             for (int i = 0; buttons != null && i < buttons.Count; i++)
                 if (buttons[i]?.gameLocation != null && buttons[i].gameLocation.Pointer == loc.Pointer) return;
             var candidates = Candidates(loc);
-            if (candidates.Count == 0) { Log("" + Name(loc) + " has no point to show on the map"); return; }
+            if (candidates.Count == 0) { Log(Name(loc) + " has no point to show on the map"); return; }
             // Uses the node from the earliest source that gave one; its coordinate is copied field
             // by field into a Vector3.
             var v = candidates[0].nodeCoord;
@@ -263,7 +263,7 @@ static class LocationButtons
         catch (Exception e) { Log("locate " + e.Message); }
     }
 
-    static void Add(NewNode n, ref L l)
+    static void Add(NewNode n, ref NodeList l)
     {
         if (n == null || n.noAccess) return;
         // A linear scan by Pointer is enough, since Candidates never holds more than ten nodes.

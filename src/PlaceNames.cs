@@ -37,7 +37,7 @@ internal static class PlaceNames
             var directory = CityData.Instance.addressDirectory;
             for (int i = 0; i < directory.Count; i++)
             {
-                NewBuilding? b = ((NewGameLocation)directory[i])?.building;
+                NewBuilding? b = directory[i]?.building;
                 if (b != null && !unique.ContainsKey(b.buildingID)) unique[b.buildingID] = b;
             }
             var all = new List<NewBuilding>(unique.Values);
@@ -76,7 +76,7 @@ internal static class PlaceNames
         {
             // isPlayerEditedName is the game's own record of whether the player named it.
             if (b.isPlayerEditedName) continue;
-            if (((UnityEngine.Object)b.preset)?.name != PlazaPreset) continue;
+            if (b.preset?.name != PlazaPreset) continue;
             string old = b.name ?? "";
             if (old.EndsWith(" Plaza") || old.Contains(" Plaza ")) continue;   // already type first
 
@@ -106,7 +106,7 @@ internal static class PlaceNames
         int count = 0, renamed = 0;
         foreach (NewBuilding b in all)
         {
-            string preset = ((UnityEngine.Object)b.preset)?.name ?? "";
+            string preset = b.preset?.name ?? "";
             // Any preset whose name contains CityHall, in any case, counts.
             if (preset.IndexOf("CityHall", StringComparison.OrdinalIgnoreCase) < 0) continue;
             // Counted before the player-name check, so with three halls the third still becomes
@@ -141,8 +141,8 @@ internal static class PlaceNames
             {
                 NewAddress? addr = addrs[a];
                 if (addr == null) continue;
-                string? an = Swap(((UnityEngine.Object)addr).name ?? "", old, name);
-                if (an != null) ((UnityEngine.Object)addr).name = an;
+                string? an = Swap(addr.name ?? "", old, name);
+                if (an != null) addr.name = an;
                 Il2CppSystem.Collections.Generic.List<NewRoom>? rooms = addr.rooms;
                 if (rooms == null) continue;
                 for (int r = 0; r < rooms.Count; r++)

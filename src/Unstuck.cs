@@ -123,7 +123,7 @@ internal static class Unstuck
         // Also rejects nodes whose walkableNodeSpace exists but is empty; if reading it throws,
         // the node still counts as free.
         if (n == null || n.noAccess) return false;
-        if (cur != null && (IntPtr)n.Pointer == (IntPtr)cur.Pointer) return false;
+        if (cur != null && n.Pointer == cur.Pointer) return false;
         try { if (n.walkableNodeSpace != null && n.walkableNodeSpace.Count == 0) return false; } catch { }
         return true;
     }
