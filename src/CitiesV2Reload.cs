@@ -25,12 +25,12 @@ namespace SoDPatch {
         static int runs;
         internal static void Apply(Harmony h) {
             try {
-                var ours = AppDomain.CurrentDomain.GetAssemblies()
+                var citiesV2 = AppDomain.CurrentDomain.GetAssemblies()
                     .FirstOrDefault(a => a.GetName().Name == "CitiesV2");
-                if (ours == null) { Plugin.Info("[CITIESV2] not installed, nothing to do"); return; }
-                MethodInfo loadRoom = ours.GetType("RoomLoader")
+                if (citiesV2 == null) { Plugin.Info("[CITIESV2] not installed, nothing to do"); return; }
+                MethodInfo loadRoom = citiesV2.GetType("RoomLoader")
                     ?.GetMethod("LoadRoom", BindingFlags.Public | BindingFlags.Static);
-                MethodInfo setUp = ours.GetType("BuildingLoader")
+                MethodInfo setUp = citiesV2.GetType("BuildingLoader")
                     ?.GetMethod("Postfix", BindingFlags.Public | BindingFlags.Static);
                 // Both patches attach or neither does, so a missing method leaves the other mod
                 // untouched.

@@ -29,14 +29,14 @@ namespace SoDPatch {
         [HarmonyPrefix]
         static void Opening(MainMenuController __instance) {
             try {
-                string want = Stored;
+                string old = Stored;
                 // Nothing happens until a name has been rolled or typed at least once, or when the
                 // stored name is empty or is still the remembered one.
-                if (chosen == null || string.IsNullOrEmpty(want) || want == chosen) return;
+                if (chosen == null || string.IsNullOrEmpty(old) || old == chosen) return;
                 // RandomCityName is itself patched, so Rolled runs and chosen takes the new name,
                 // which the log line reads back through Stored.
                 __instance.RandomCityName();
-                Plugin.Info($"[CITYNAME] replaced '{want}' with '{Stored}'");
+                Plugin.Info($"[CITYNAME] replaced '{old}' with '{Stored}'");
             } catch (Exception e) {
                 Plugin.L.LogWarning($"[CITYNAME] failed: {e.GetType().Name} {e.Message}");
             }

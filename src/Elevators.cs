@@ -210,7 +210,7 @@ namespace SoDPatch
         internal static void Frame()
         {
             if (!guarding) return;
-            var vehicle = ((Human)Player.Instance)?.currentVehicle;
+            var vehicle = Player.Instance?.currentVehicle;
             if ((vehicle != null && StillInCar(vehicle.Pointer)
                     || Time.unscaledTime - lastRideTime < 0.75f)
                 && Time.unscaledTime - lastMoving < 1.5f) return;
@@ -256,7 +256,7 @@ namespace SoDPatch
             var player = Player.Instance;
             if (player == null || e.spawnedObject == null
                 || player.currentVehicle == null) return false;
-            return (IntPtr)player.currentVehicle.Pointer == e.spawnedObject.Pointer;
+            return player.currentVehicle.Pointer == e.spawnedObject.Pointer;
         }
         /// <summary>
         /// At most 10 warnings in total, shared by all the elevator patches.

@@ -181,16 +181,16 @@ namespace SoDPatch
             }
             float now = Time.unscaledTime;
             bool playing = s.play;
-            int F = Math.Clamp(FootageDays.Value, 1, 7);
+            int footDays = Math.Clamp(FootageDays.Value, 1, 7);
             // footSince restarts on every change, so only the last of several quick presses starts
             // the settle wait.
-            if (F != footSeen) { footSeen = F; footSince = now; }
-            if (F != footApplied)
+            if (footDays != footSeen) { footSeen = footDays; footSince = now; }
+            if (footDays != footApplied)
             {
-                bool shrink = footApplied > 0 && F < footApplied;
+                bool shrink = footApplied > 0 && footDays < footApplied;
                 if (!shrink || (playing && now - footSince >= Settle))
                 {
-                    float hours = F * 24f;
+                    float hours = footDays * 24f;
                     g.cameraCaptureMaxTime = hours;
                     float step = g.captureInterval > 0.0001f ? g.captureInterval : 1f / 12f;
                     // Captures needed with 2% headroom. For 7 days, 168 h at 1/12 h per capture
@@ -206,29 +206,29 @@ namespace SoDPatch
                         double growMb = g.cameraCaptureMemory * BytesPerCapture / (1024.0 * 1024);
                         double baseMb = vMemory * BytesPerCapture / (1024.0 * 1024);
                         Plugin.Info($"[HISTORY] footage size estimate: a camera that records all the time holds "
-                            + $"up to {growMb:0.0} MB in the save at {Name(F)} (game default {baseMb:0.0} MB), "
+                            + $"up to {growMb:0.0} MB in the save at {Name(footDays)} (game default {baseMb:0.0} MB), "
                             + $"about {BytesPerCapture} bytes per recording; most cameras record far less");
                     }
-                    Plugin.Info($"[HISTORY] footage {Name(F)}: {g.cameraCaptureMaxTime:0.##} h, "
+                    Plugin.Info($"[HISTORY] footage {Name(footDays)}: {g.cameraCaptureMaxTime:0.##} h, "
                         + $"{g.cameraCaptureMemory} captures per camera");
                     if (footApplied > 0)
-                        Plugin.Toast("Footage kept: " + Name(F) + (shrink ? " (older recordings will be removed)" : ""));
-                    footApplied = F;
+                        Plugin.Toast("Footage kept: " + Name(footDays) + (shrink ? " (older recordings will be removed)" : ""));
+                    footApplied = footDays;
                 }
             }
-            int P = Math.Clamp(PhoneLogDays.Value, 1, 7);
-            if (P != phoneSeen) { phoneSeen = P; phoneSince = now; }
-            if (P != phoneApplied)
+            int phoneDays = Math.Clamp(PhoneLogDays.Value, 1, 7);
+            if (phoneDays != phoneSeen) { phoneSeen = phoneDays; phoneSince = now; }
+            if (phoneDays != phoneApplied)
             {
-                bool shrink = phoneApplied > 0 && P < phoneApplied;
+                bool shrink = phoneApplied > 0 && phoneDays < phoneApplied;
                 if (!shrink || (playing && now - phoneSince >= Settle))
                 {
                     // The game's own cap is a floor, so 1 day gives the larger of vCalls and 100.
-                    g.buildingCallLogMax = Math.Max(vCalls, P * CallCapPerDay);
-                    Plugin.Info($"[HISTORY] phone logs {Name(P)}: up to {g.buildingCallLogMax} calls per building");
+                    g.buildingCallLogMax = Math.Max(vCalls, phoneDays * CallCapPerDay);
+                    Plugin.Info($"[HISTORY] phone logs {Name(phoneDays)}: up to {g.buildingCallLogMax} calls per building");
                     if (phoneApplied > 0)
-                        Plugin.Toast("Phone logs kept: " + Name(P) + (shrink ? " (older calls will be removed)" : ""));
-                    phoneApplied = P;
+                        Plugin.Toast("Phone logs kept: " + Name(phoneDays) + (shrink ? " (older calls will be removed)" : ""));
+                    phoneApplied = phoneDays;
                     // The prune timer is reset so that the new window is enforced on the next
                     // tick.
                     lastPrune = -1f;

@@ -126,8 +126,8 @@ namespace SoDPatch
 
                 var wanted = RoutineControls.Instance?.answerDoorGoal;
                 var cast = __instance.currentOccupants;
-                string next = nextUp.Value ? StandIn(__instance, dc, byWho, wanted) : "";
-                if (!on.Value) { if (next != "" && logs++ < 40) Plugin.Info("[KNOCK] at " + __instance.name + ":" + next); return; }
+                string standIn = nextUp.Value ? StandIn(__instance, dc, byWho, wanted) : "";
+                if (!on.Value) { if (standIn != "" && logs++ < 40) Plugin.Info("[KNOCK] at " + __instance.name + ":" + standIn); return; }
 
                 string msg = "nobody coming";
                 // Only the first able occupant found holding the answer-door goal is hurried; the
@@ -167,7 +167,7 @@ namespace SoDPatch
                 }
 
                 if (logs++ < 40) Plugin.Info(string.Format("[KNOCK] knock {0} at {1}, urgency {2:0.##}: {3}{4}",
-                    k.count, __instance.name, urgency, msg, next));
+                    k.count, __instance.name, urgency, msg, standIn));
             }
             catch (Exception e) { if (logs++ < 40) Plugin.L.LogWarning("[KNOCK] " + e.Message); }
         }

@@ -54,7 +54,7 @@ static class MurderWatch
             for (int i = 0; i < mc.activeMurders.Count; i++)
             {
                 var m = mc.activeMurders[i];
-                if ((object)m == null) continue;
+                if (m == null) continue;
                 active++;
                 // Weights each state by its position in the list. For example, two murders in
                 // states 2 and 3 give 2×1 + 3×2 = 8.

@@ -89,9 +89,9 @@ namespace SoDPatch
         internal static void Tick()
         {
             var sd = SessionData.Instance;
-            var go = GameplayController.Instance;
+            var gc = GameplayController.Instance;
             var p = Player.Instance;
-            if (sd == null || go == null || p == null) return;
+            if (sd == null || gc == null || p == null) return;
 
             // gameTime counts hours; whole days since the start decide the morning reminder.
             float clock = sd.gameTime;
@@ -106,11 +106,11 @@ namespace SoDPatch
                 Plugin.Info($"[REMINDERS] game time {clock:0.##}, clock {sd.decimalClock:0.##}, day index {day}");
             }
 
-            if (hotel.Value && go.hotelGuests != null)
+            if (hotel.Value && gc.hotelGuests != null)
             {
-                for (int i = 0; i < go.hotelGuests.Count; i++)
+                for (int i = 0; i < gc.hotelGuests.Count; i++)
                 {
-                    var g = go.hotelGuests[i];
+                    var g = gc.hotelGuests[i];
                     // Only bookings made by the player are reported.
                     if (g == null || g.humanID != p.humanID) continue;
                     string where = g.GetAddress()?.name ?? "your hotel";
@@ -130,11 +130,11 @@ namespace SoDPatch
                 }
             }
 
-            if (loans.Value && go.debt != null)
+            if (loans.Value && gc.debt != null)
             {
-                for (int i = 0; i < go.debt.Count; i++)
+                for (int i = 0; i < gc.debt.Count; i++)
                 {
-                    var d = go.debt[i];
+                    var d = gc.debt[i];
                     // Loans already paid off are skipped.
                     if (d == null || d.debt <= 0) continue;
                     string who = CompanyName(d.companyID);

@@ -79,7 +79,7 @@ internal static class RingingPhones
                 return;
             }
 
-            Telephone? near = null, far = null;
+            Telephone? near = null, other = null;
             // Distances are compared squared to skip square roots; best stays at MaxValue when no
             // phone has an interactable.
             float best = float.MaxValue;
@@ -98,15 +98,14 @@ internal static class RingingPhones
                     near = p;
                 }
             }
-            // The calling phone is the first one in enumeration order that is not the nearest, not
-            // the farthest one.
+            // The calling phone is the first one in enumeration order that is not the nearest.
             Il2CppSystem.Collections.Generic.Dictionary<int, Telephone>.Enumerator e2 = city.phoneDictionary.GetEnumerator();
             while (e2.MoveNext())
             {
                 Il2CppSystem.Collections.Generic.KeyValuePair<int, Telephone> pair = e2.Current;
                 if (pair.Value != null && pair.Value != near)
                 {
-                    far = pair.Value;
+                    other = pair.Value;
                     break;
                 }
             }
@@ -114,7 +113,7 @@ internal static class RingingPhones
             Il2CppSystem.Collections.Generic.List<Citizen>? people = city.citizenDirectory;
             // Caller and non-player receiver are drawn independently, so they can be the same
             // citizen.
-            if (near == null || far == null || people == null || people.Count < 2)
+            if (near == null || other == null || people == null || people.Count < 2)
             {
                 return;
             }
@@ -122,7 +121,7 @@ internal static class RingingPhones
             Human caller = people[rnd.Next(people.Count)];
             Human receiver = forMe ? me : people[rnd.Next(people.Count)];
             TelephoneController.CallSource from = new(TelephoneController.CallType.Message, "");
-            ring.CreateNewCall(far, near, caller, receiver, from, 0.1f, false);
+            ring.CreateNewCall(other, near, caller, receiver, from, 0.1f, false);
             // best is a squared distance, so a value of 400 is logged as 20 m.
             Plugin.Info($"[RINGPHONE] test call to {near.numberString} for {(forMe ? "the player" : "someone else")}, {Mathf.Sqrt(best):0} m away");
         }
@@ -179,7 +178,7 @@ internal static class RingingPhones
             {
                 continue;
             }
-            Telephone? phone = c.toNS!;
+            Telephone? phone = c.toNS;
             if (phone?.interactable != null)
             {
                 want[phone.interactable.id] = phone;

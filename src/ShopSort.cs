@@ -67,14 +67,14 @@ internal static class ShopSort
 
         // AccessTools.Method gives null when the game has no such method, and then nothing is
         // patched.
-        MethodInfo after = AccessTools.Method(typeof(BuyInterfaceController), "UpdateElements");
-        if (after == null)
+        MethodInfo updateElements = AccessTools.Method(typeof(BuyInterfaceController), "UpdateElements");
+        if (updateElements == null)
         {
             Plugin.L.LogWarning("[SHOPSORT] UpdateElements not found");
             return;
         }
         // After everything else has put the list together, and before it goes on screen.
-        h.Patch(after, postfix: new HarmonyMethod(typeof(ShopSort), nameof(After)) { priority = Priority.Last });
+        h.Patch(updateElements, postfix: new HarmonyMethod(typeof(ShopSort), nameof(After)) { priority = Priority.Last });
         Plugin.Info("[SHOPSORT] sort buttons on");
     }
 
@@ -148,10 +148,9 @@ internal static class ShopSort
             // sorts before every other type.
             if (p?.retailItem is RetailItemPreset ri)
             {
-                var cat = ri.menuCategory == RetailItemPreset.MenuCategory.Value
+                return ri.menuCategory == RetailItemPreset.MenuCategory.Value
                     ? ri.desireCategory.ToString()
                     : ri.menuCategory.ToString();
-                return cat;
             }
             return p?.name ?? "";
         }
@@ -175,7 +174,7 @@ internal static class ShopSort
             bool down = sell ? sellDown : buyDown;
 
             // Every spawned row that has a RectTransform.
-            var primary = new List<(ShopSelectButtonController r, RectTransform rt)>();
+            var rows = new List<(ShopSelectButtonController r, RectTransform rt)>();
 
             for (int n = 0; n < all.Count; n++)
             {
@@ -184,33 +183,33 @@ internal static class ShopSort
                 // neither sorted nor shifted down.
                 RectTransform rt = r != null ? r.GetComponent<RectTransform>() : null;
                 if (rt == null) continue;
-                primary.Add((r, rt));
+                rows.Add((r, rt));
             }
 
             // Logs the rows as the game laid them out.
             if (by != By.Game && logs++ < 80)
             {
-                Plugin.Info($"[SHOPSORT] {(sell ? "sell" : "buy")} {by}: {primary.Count} rows: "
-                            + string.Join(", ", primary.Select(x =>
+                Plugin.Info($"[SHOPSORT] {(sell ? "sell" : "buy")} {by}: {rows.Count} rows: "
+                            + string.Join(", ", rows.Select(x =>
                                 $"'{Visible(x.r)}' h{x.rt.sizeDelta.y:0} x{x.rt.anchoredPosition.x:0}{(x.r.todayOnly ? " today" : "")}")));
             }
 
             // The bar is still drawn when no sort is chosen or there is a single row, so the
             // player can pick one.
-            if (by == By.Game || primary.Count <= 1) { Bar(bic, page, primary, sell, by, down); return; }
+            if (by == By.Game || rows.Count <= 1) { Bar(bic, page, rows, sell, by, down); return; }
 
             // Only rows that are not today only move, and they move into the slots those rows had.
             bool skipDisks = LabelsSortDisks();
             // Disk rows are kept out only for a Name sort, and only when Sync Disk Labels sorts
             // them itself.
-            var ours = primary.Where(x => !x.r.todayOnly
+            var ours = rows.Where(x => !x.r.todayOnly
                     && !(skipDisks && by == By.Name && Disk(x.r) != null)).ToList();
             // With fewer than two rows there is nothing to swap.
             if (ours.Count < 2)
             {
                 if (logs++ < 80)
-                    Plugin.Info($"[SHOPSORT] {(sell ? "sell" : "buy")} list: only {ours.Count} of {primary.Count} rows can move ({primary.Count(x => x.r.todayOnly)} today only)");
-                Bar(bic, page, primary, sell, by, down);
+                    Plugin.Info($"[SHOPSORT] {(sell ? "sell" : "buy")} list: only {ours.Count} of {rows.Count} rows can move ({rows.Count(x => x.r.todayOnly)} today only)");
+                Bar(bic, page, rows, sell, by, down);
                 return;
             }
 
@@ -253,7 +252,7 @@ internal static class ShopSort
             if (logs++ < 80)
                 Plugin.Info($"[SHOPSORT] {(sell ? "sell" : "buy")} list: {sorted.Count} rows by {by}{(down ? " (turned round)" : "")}, first '{Visible(sorted[0].r)}'");
 
-            Bar(bic, page, primary, sell, by, down);
+            Bar(bic, page, rows, sell, by, down);
         }
         catch (Exception e) { if (logs++ < 20) Plugin.L.LogWarning("[SHOPSORT] " + e.GetType().Name + " " + e.Message); }
     }
@@ -291,10 +290,10 @@ internal static class ShopSort
         lay.spacing = 6f; lay.childForceExpandWidth = true; lay.childForceExpandHeight = true;
         lay.childControlWidth = true; lay.childControlHeight = true;
 
-        TMP_Text font = null;
+        TMP_Text label = null;
         // The font is borrowed from the top row's label; if that fails the default font is used at
         // size 18.
-        try { font = top.r.text; } catch { }
+        try { label = top.r.text; } catch { }
 
         foreach (By b in new[] { By.Name, By.Price, By.Type })
         {
@@ -315,7 +314,7 @@ internal static class ShopSort
             trt.offsetMin = Vector2.zero; trt.offsetMax = Vector2.zero;
             var t = text.AddComponent<TextMeshProUGUI>();
             // The row's font size is capped at 20 to fit the shorter bar.
-            if (font != null) { t.font = font.font; t.fontSize = Math.Min(font.fontSize, 20f); }
+            if (label != null) { t.font = label.font; t.fontSize = Math.Min(label.fontSize, 20f); }
             else t.fontSize = 18f;
             t.alignment = TextAlignmentOptions.Center;
             t.color = on ? Color.black : Color.white;
